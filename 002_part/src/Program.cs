@@ -25,11 +25,10 @@ internal class Program
 
             // Unlike the tool server, this path does not catch pipe or timeout exceptions, so they
             // end the process.
-            var response = await new NamedPipeJsonClient().SendAsync(
+            var response = await new NamedPipeJsonClient("WechatGateway.Tool.v1").SendAsync(
                 "zalvazo.push",
                 new ZalvazoPushRequest(text),
-                timeout: TimeSpan.FromSeconds(60),
-                clientAppId: "zalvazo-push");
+                timeout: TimeSpan.FromSeconds(60));
             Console.WriteLine($"ok: {response.Success}");
             if (response.Error is not null)
             {
