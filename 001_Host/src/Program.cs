@@ -57,7 +57,7 @@ internal class Program
                     hostStatusAt,
                     hostStatusAt)
                 : new ConnectionStatusInfo("host_online", "本地网关运行正常。", hostStatusAt, hostStatusAt);
-            diagnosticLog.WriteConnectionState("GatewayHost", ConnectionState.Connected.ToString(), hostInfo.ReasonCode);
+            diagnosticLog.WriteConnectionState("GatewayHost", ConnectionState.Online.ToString(), hostInfo.ReasonCode);
             var protector = new WindowsDataProtector();
             var credentialStore = new BotCredentialStore(database, protector);
             var contextStore = new ConversationContextStore(database, protector);
@@ -88,7 +88,7 @@ internal class Program
             var pushService = new ClawBotPushService(ilinkClient, credentialStore, contextStore, outboundDeliveryStore);
             CodexBridgeService? codexBridgeService = null;
             CodexDesktopAdapterService? desktopAdapterService = null;
-            var codexFallbackStatus = new CodexConnectionStatus(ConnectionState.Disabled, null, "双向 Codex 桥接尚未启用。", "codex_disabled", DateTimeOffset.UtcNow);
+            var codexFallbackStatus = new CodexConnectionStatus(ConnectionState.Stopped, null, "双向 Codex 桥接尚未启用。", "codex_disabled", DateTimeOffset.UtcNow);
             var useDesktopAdapter = IsEnabled(
                 Environment.GetEnvironmentVariable("WECHAT_GATEWAY_CODEX_DESKTOP_ADAPTER"));
             var bidirectionalEnabled = IsEnabled(
@@ -112,7 +112,7 @@ internal class Program
                 if (string.IsNullOrWhiteSpace(codexExecutable))
                 {
                     codexFallbackStatus = new CodexConnectionStatus(
-                        ConnectionState.Error,
+                        ConnectionState.NeedsAttention,
                         null,
                         "未找到本机 Codex，请先安装或设置 WECHAT_GATEWAY_CODEX_PATH。",
                         "codex_not_found",
@@ -133,7 +133,7 @@ internal class Program
                     if (!Directory.Exists(workingDirectory))
                     {
                         codexFallbackStatus = new CodexConnectionStatus(
-                            ConnectionState.Error,
+                            ConnectionState.NeedsAttention,
                             initialThreadId,
                             "Codex 工作目录不存在，请设置 WECHAT_GATEWAY_CODEX_CWD。",
                             "codex_working_directory_missing",
@@ -178,7 +178,7 @@ internal class Program
             else if (bidirectionalEnabled)
             {
                 codexFallbackStatus = new CodexConnectionStatus(
-                    ConnectionState.Disabled,
+                    ConnectionState.Stopped,
                     null,
                     "请先完成微信连接，再在客户端选择 Codex 工作台。",
                     "codex_workbench_not_selected",
@@ -209,19 +209,19 @@ internal class Program
                 var binding = bindingCoordinator.Snapshot;
                 var receiver = receiverService.Snapshot;
                 var isBound = receiver.HasCredential || binding.Stage is
-                    ClawBotBindingStage.Confirmed or ClawBotBindingStage.Valid;
+                    ClawBotBindingStage.Connected or ClawBotBindingStage.AlreadyConnected;
                 // While binding is in progress or has failed, the binding stage overrides the
                 // receiver's state. Only otherwise does the receiver's own state show.
                 var clawBotState = binding.Stage switch
                 {
-                    ClawBotBindingStage.RequestingQr or
-                    ClawBotBindingStage.ShowingQr or
+                    ClawBotBindingStage.Starting or
+                    ClawBotBindingStage.WaitingForScan or
                     ClawBotBindingStage.Scanned or
-                    ClawBotBindingStage.Confirmed or
-                    ClawBotBindingStage.NeedsTask4Verification => ConnectionState.Connecting,
+                    ClawBotBindingStage.NeedsVerificationCode or
+                    ClawBotBindingStage.RefreshingQr => ConnectionState.Starting,
                     ClawBotBindingStage.Expired or
-                    ClawBotBindingStage.Failed or
-                    ClawBotBindingStage.HighRiskRejected => ConnectionState.Error,
+                    ClawBotBindingStage.VerificationBlocked or
+                    ClawBotBindingStage.Failed => ConnectionState.NeedsAttention,
                     _ => receiver.State
                 };
                 // The desktop adapter takes precedence over the bridge, and the fallback status is
@@ -234,7 +234,7 @@ internal class Program
                 // context token. The credential is read fresh here rather than taken from the
                 // receiver snapshot.
                 var outboundAvailable = false;
-                if (isBound && clawBotState == ConnectionState.Connected)
+                if (isBound && clawBotState == ConnectionState.Online)
                 {
                     var active = (await credentialStore.ReadActiveAsync(cancellationToken)).Credential;
                     if (active is not null && !string.IsNullOrWhiteSpace(active.BoundUserId))
@@ -246,7 +246,7 @@ internal class Program
                 }
 
                 return new GatewayStatus(
-                    ConnectionState.Connected,
+                    ConnectionState.Online,
                     clawBotState,
                     codex.State,
                     isBound,
@@ -414,10 +414,10 @@ internal class Program
 
                 // The caller's message id doubles as the delivery id. Reusing it for different
                 // text surfaces as REQUEST_ID_CONFLICT through MapSendFailure.
-                var result = await pushService.SendAsync(request.MessageId, payload.Text, cancellationToken);
-                return result.Accepted
+                var sendResult = await pushService.SendAsync(request.MessageId, payload.Text, cancellationToken);
+                return sendResult.Accepted
                     ? IpcResponse.Ok(request.MessageId, "push.accepted", new PushTextResult(request.MessageId, DateTimeOffset.UtcNow))
-                    : MapSendFailure(request.MessageId, result);
+                    : MapSendFailure(request.MessageId, sendResult);
             });
 
             NamedPipeJsonServer? desktopAdapterServer = desktopAdapterService is null

@@ -235,7 +235,7 @@ public sealed class CodexDesktopChatRouter
             target.HostId,
             visibleTitle,
             cancellationToken,
-            force: true);
+            replaceCodeOwner: true);
         return $"已将聊天标题改为《{visibleTitle}》。以后可发送：{shortCode}:具体指令";
     }
 
@@ -347,7 +347,7 @@ public sealed class CodexDesktopChatRouter
             prompt,
             ConfirmationLifetime,
             cancellationToken,
-            makeDefault: true);
+            replaceExisting: true);
         var alias = await _aliases.GetByThreadAsync(
             target.Id, target.HostId, cancellationToken);
         var label = alias is not null

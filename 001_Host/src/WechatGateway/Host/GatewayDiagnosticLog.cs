@@ -106,7 +106,7 @@ public sealed class GatewayDiagnosticLog
         string component,
         string state,
         string reasonCode,
-        int retryAttempt)
+        int retryAttempt = 0)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(component);
         ArgumentException.ThrowIfNullOrWhiteSpace(state);

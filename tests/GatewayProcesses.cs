@@ -1,0 +1,136 @@
+using System.Diagnostics;
+using WechatGateway.Ipc;
+
+namespace WechatGateway.Tests;
+
+/// <summary>
+/// Pipe names are fixed machine-wide and the Host runs once per machine, so every test that starts
+/// a process or opens a pipe joins this collection and runs alone.
+/// </summary>
+[CollectionDefinition("Processes", DisableParallelization = true)]
+public sealed class ProcessCollection;
+
+/// <summary>
+/// A built executable of the solution (the Host or a stand-in), copied beside the tests by its
+/// project reference, started with its own environment; killed on dispose.
+/// </summary>
+public sealed class ChildProcess : IAsyncDisposable
+{
+    private readonly List<string> output = [];
+
+    private ChildProcess(Process process) => Process = process;
+
+    public Process Process { get; }
+
+    public string Output { get { lock (output) return string.Join('\n', output); } }
+
+    public static string PathOf(string executable) => Path.Combine(AppContext.BaseDirectory, executable);
+
+    /// <summary>
+    /// Starts the executable and waits for a stdout line that starts with readyPrefix; returns
+    /// with that line in ReadyLine.
+    /// </summary>
+    public static async Task<(ChildProcess Process, string ReadyLine)> StartAsync(
+        string executable,
+        string readyPrefix,
+        IReadOnlyDictionary<string, string?>? environment = null,
+        params string[] arguments)
+    {
+        var startInfo = new ProcessStartInfo(PathOf(executable))
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            RedirectStandardInput = true,
+            UseShellExecute = false
+        };
+        foreach (var argument in arguments) startInfo.ArgumentList.Add(argument);
+        foreach (var (name, value) in environment ?? new Dictionary<string, string?>()) startInfo.Environment[name] = value;
+        var ready = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var child = new ChildProcess(new Process { StartInfo = startInfo, EnableRaisingEvents = true });
+        void OnLine(object _, DataReceivedEventArgs line)
+        {
+            if (line.Data is null) return;
+            lock (child.output) child.output.Add(line.Data);
+            if (line.Data.StartsWith(readyPrefix, StringComparison.Ordinal)) ready.TrySetResult(line.Data);
+        }
+
+        child.Process.OutputDataReceived += OnLine;
+        child.Process.ErrorDataReceived += OnLine;
+        child.Process.Exited += (_, _) => ready.TrySetException(new InvalidOperationException($"{executable} exited early:\n{child.Output}"));
+        child.Process.Start();
+        child.Process.BeginOutputReadLine();
+        child.Process.BeginErrorReadLine();
+        var readyLine = await ready.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        return (child, readyLine);
+    }
+
+    public async Task<int> WaitForExitAsync(TimeSpan timeout)
+    {
+        using var cancellation = new CancellationTokenSource(timeout);
+        await Process.WaitForExitAsync(cancellation.Token);
+        return Process.ExitCode;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (!Process.HasExited)
+        {
+            Process.Kill(entireProcessTree: true);
+            await Process.WaitForExitAsync();
+        }
+
+        Process.Dispose();
+    }
+}
+
+/// <summary>
+/// One Host run with its own data folder (LocalApplicationData is XDG_DATA_HOME here), pointed at
+/// an iLink stand-in.
+/// </summary>
+public sealed class HostRun
+{
+    public HostRun(string ilinkBaseUrl)
+    {
+        IlinkBaseUrl = ilinkBaseUrl;
+        DataHome = Directory.CreateTempSubdirectory("wechatgateway-test-").FullName;
+    }
+
+    public string IlinkBaseUrl { get; }
+
+    public string DataHome { get; }
+
+    public string RootDirectory => Path.Combine(DataHome, "WechatGateway");
+
+    public Dictionary<string, string?> Environment { get; } = new();
+
+    public async Task<ChildProcess> StartAsync(params string[] arguments)
+    {
+        var environment = new Dictionary<string, string?>(Environment)
+        {
+            ["XDG_DATA_HOME"] = DataHome,
+            ["WECHAT_GATEWAY_ILINK_BASE_URL"] = IlinkBaseUrl
+        };
+        var (host, _) = await ChildProcess.StartAsync("WechatGateway.Host", "WechatGateway.Host ", environment, arguments);
+        return host;
+    }
+
+    public static Task<IpcResponse> ControlAsync(string type, object? payload = null) =>
+        new NamedPipeJsonClient(IpcConstants.ControlPipeName).SendAsync(type, payload, TimeSpan.FromSeconds(30));
+
+    public static Task<IpcResponse> ToolAsync(string type, object? payload = null, string? messageId = null) =>
+        new NamedPipeJsonClient(IpcConstants.ToolPipeName).SendAsync(type, payload, TimeSpan.FromSeconds(60), messageId: messageId);
+
+    /// <summary>
+    /// Polls until the condition holds or the time runs out; returns the last value seen.
+    /// </summary>
+    public static async Task<T> EventuallyAsync<T>(Func<Task<T>> read, Func<T, bool> condition, int seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (true)
+        {
+            var value = await read();
+            if (condition(value) || DateTime.UtcNow > deadline) return value;
+            await Task.Delay(200);
+        }
+    }
+}
