@@ -27,12 +27,11 @@ public sealed class ChildProcess : IAsyncDisposable
     public static string PathOf(string executable) => Path.Combine(AppContext.BaseDirectory, executable);
 
     /// <summary>
-    /// Starts the executable and waits for a stdout line that starts with readyPrefix; returns
-    /// with that line in ReadyLine.
+    /// Starts the executable and waits for an output line that isReady accepts; returns that line.
     /// </summary>
     public static async Task<(ChildProcess Process, string ReadyLine)> StartAsync(
         string executable,
-        string readyPrefix,
+        Func<string, bool> isReady,
         IReadOnlyDictionary<string, string?>? environment = null,
         params string[] arguments)
     {
@@ -51,7 +50,7 @@ public sealed class ChildProcess : IAsyncDisposable
         {
             if (line.Data is null) return;
             lock (child.output) child.output.Add(line.Data);
-            if (line.Data.StartsWith(readyPrefix, StringComparison.Ordinal)) ready.TrySetResult(line.Data);
+            if (isReady(line.Data)) ready.TrySetResult(line.Data);
         }
 
         child.Process.OutputDataReceived += OnLine;
@@ -89,6 +88,16 @@ public sealed class ChildProcess : IAsyncDisposable
 /// </summary>
 public sealed class HostRun
 {
+    /// <summary>
+    /// Starts an iLink stand-in on a free port; returns it with its base URL.
+    /// </summary>
+    public static async Task<(ChildProcess Process, string BaseUrl)> StartIlinkAsync()
+    {
+        var (ilink, line) = await ChildProcess.StartAsync(
+            "WechatGateway.IlinkStub", line => line.StartsWith("listening ", StringComparison.Ordinal), null, "--port", "0");
+        return (ilink, line["listening ".Length..]);
+    }
+
     public HostRun(string ilinkBaseUrl)
     {
         IlinkBaseUrl = ilinkBaseUrl;
@@ -110,7 +119,8 @@ public sealed class HostRun
             ["XDG_DATA_HOME"] = DataHome,
             ["WECHAT_GATEWAY_ILINK_BASE_URL"] = IlinkBaseUrl
         };
-        var (host, _) = await ChildProcess.StartAsync("WechatGateway.Host", "WechatGateway.Host ", environment, arguments);
+        var (host, _) = await ChildProcess.StartAsync(
+            "WechatGateway.Host", line => line.EndsWith(" started.", StringComparison.Ordinal), environment, arguments);
         return host;
     }
 
