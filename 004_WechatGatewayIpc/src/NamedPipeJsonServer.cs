@@ -22,36 +22,46 @@ public sealed class NamedPipeJsonServer
     public async Task RunAsync(CancellationToken cancellationToken)
     {
         var connections = new List<Task>();
+        var waiting = CreatePipe();
         try
         {
             while (!cancellationToken.IsCancellationRequested)
             {
-                var pipe = new NamedPipeServerStream(
-                    pipeName,
-                    PipeDirection.InOut,
-                    NamedPipeServerStream.MaxAllowedServerInstances,
-                    PipeTransmissionMode.Byte,
-                    PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+                // The spare instance keeps the name open while the accepted one is handed to its
+                // connection, so a client arriving in between waits instead of being refused.
+                var spare = CreatePipe();
                 try
                 {
-                    await pipe.WaitForConnectionAsync(cancellationToken);
+                    await waiting.WaitForConnectionAsync(cancellationToken);
                 }
                 catch
                 {
-                    await pipe.DisposeAsync();
+                    await spare.DisposeAsync();
                     throw;
                 }
 
                 connections.RemoveAll(connection => connection.IsCompleted);
-                connections.Add(ServeAsync(pipe, cancellationToken));
+                connections.Add(ServeAsync(waiting, cancellationToken));
+                waiting = spare;
             }
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
         }
+        finally
+        {
+            await waiting.DisposeAsync();
+        }
 
         await Task.WhenAll(connections);
     }
+
+    private NamedPipeServerStream CreatePipe() => new(
+        pipeName,
+        PipeDirection.InOut,
+        NamedPipeServerStream.MaxAllowedServerInstances,
+        PipeTransmissionMode.Byte,
+        PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
 
     private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken cancellationToken)
     {
