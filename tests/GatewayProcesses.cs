@@ -1,4 +1,8 @@
 using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using WechatGateway.Core;
 using WechatGateway.Ipc;
 
 namespace WechatGateway.Tests;
@@ -61,6 +65,25 @@ public sealed class ChildProcess : IAsyncDisposable
         child.Process.BeginErrorReadLine();
         var readyLine = await ready.Task.WaitAsync(TimeSpan.FromSeconds(60));
         return (child, readyLine);
+    }
+
+    /// <summary>
+    /// Runs the executable to its end; returns its exit code and everything it printed.
+    /// </summary>
+    public static async Task<(int ExitCode, string Output)> RunAsync(
+        string executable,
+        IReadOnlyDictionary<string, string?>? environment = null,
+        params string[] arguments)
+    {
+        var startInfo = new ProcessStartInfo(PathOf(executable)) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in arguments) startInfo.ArgumentList.Add(argument);
+        foreach (var (name, value) in environment ?? new Dictionary<string, string?>()) startInfo.Environment[name] = value;
+        using var process = Process.Start(startInfo)!;
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(90));
+        await process.WaitForExitAsync(timeout.Token);
+        return (process.ExitCode, await output + await error);
     }
 
     public async Task<int> WaitForExitAsync(TimeSpan timeout)
@@ -142,5 +165,32 @@ public sealed class HostRun
             if (condition(value) || DateTime.UtcNow > deadline) return value;
             await Task.Delay(200);
         }
+    }
+
+    public static async Task<GatewayStatus> StatusAsync() =>
+        (await ControlAsync("status.get")).Payload.Deserialize<GatewayStatus>(IpcJson.Options)!;
+
+    /// <summary>
+    /// A control call of the iLink stand-in (the WeChat user's side): POSTs the body, or GETs
+    /// without one; returns the answer.
+    /// </summary>
+    public async Task<JsonNode> IlinkAsync(string path, object? body = null)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(IlinkBaseUrl) };
+        using var response = body is null ? await http.GetAsync(path) : await http.PostAsJsonAsync(path, body);
+        return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
+    }
+
+    /// <summary>
+    /// Binds a bot as the WeChat user userId would (binding.start, scan, confirm); returns once the
+    /// Host reports it bound and online.
+    /// </summary>
+    public async Task BindAsync(string userId)
+    {
+        Assert.True((await ControlAsync("binding.start")).Success);
+        await IlinkAsync("control/scan", new { });
+        await IlinkAsync("control/confirm", new { user_id = userId });
+        var status = await EventuallyAsync(StatusAsync, status => status.IsBound && status.ClawBot == ConnectionState.Online);
+        Assert.True(status.IsBound && status.ClawBot == ConnectionState.Online, $"not bound: {status}");
     }
 }
