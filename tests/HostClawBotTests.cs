@@ -148,7 +148,7 @@ public sealed class HostClawBotTests
         Assert.All(sent, message => Assert.Equal("dave", message.GetProperty("to_user_id").GetString()));
         Assert.All(sent, message => Assert.StartsWith("ctx-", message.GetProperty("context_token").GetString()));
         var texts = sent.Select(message => message.GetProperty("text").GetString()!).ToList();
-        Assert.Equal(6, texts.Count);
+        Assert.True(6 == texts.Count, string.Join("\n---\n", texts.Select(text => text[..Math.Min(40, text.Length)])));
         Assert.Equal("first push", texts[0]);
         Assert.Equal(["【1/3】", "【2/3】", "【3/3】"], texts[1..4].Select(text => text[..5]));
         Assert.Equal(longText, string.Concat(texts[1..4].Select(text => text[6..])));

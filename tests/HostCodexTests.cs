@@ -143,7 +143,7 @@ public sealed class HostCodexTests
         File.WriteAllText(Path.Combine(codexHome, "stub-threads.json"), JsonSerializer.Serialize(
             new[] { ("t-deploy", "部署脚本"), ("t-build", "构建流水线"), ("t-release", "发布说明") }
                 .Select(thread => new { id = thread.Item1, name = thread.Item2, cwd = "/tmp", createdAt = 1, updatedAt = 1, userTexts = Array.Empty<string>() })));
-        StubThread Thread(string id) => Threads(codexHome).Single(thread => thread.Id == id);
+        StubThread ThreadOf(string id) => Threads(codexHome).Single(thread => thread.Id == id);
 
         await using var host = await run.StartAsync();
         await run.BindAsync(User);
@@ -152,25 +152,25 @@ public sealed class HostCodexTests
 
         var code = Regex.Match(await ReplyToAsync(run, "给部署脚本那个窗口发送：检查日志"), @"/确认 (\d{6})").Groups[1].Value;
         Assert.Contains("已投递到《部署脚本》", await ReplyToAsync(run, $"/确认 {code}"));
-        Assert.Contains("检查日志", Assert.Single(Thread("t-deploy").UserTexts));
+        Assert.Contains("检查日志", Assert.Single(ThreadOf("t-deploy").UserTexts));
 
         var cancelled = Regex.Match(await ReplyToAsync(run, "给部署脚本那个窗口发送：不要发"), @"/取消 (\d{6})").Groups[1].Value;
         Assert.Equal("已取消这次投递。", await ReplyToAsync(run, $"/取消 {cancelled}"));
-        Assert.Single(Thread("t-deploy").UserTexts);
+        Assert.Single(ThreadOf("t-deploy").UserTexts);
 
         Assert.Contains("《部署脚本 编号：123》", await ReplyToAsync(run, "/标记 部署脚本|123"));
-        Assert.Equal("部署脚本 编号：123", Thread("t-deploy").Name);
+        Assert.Equal("部署脚本 编号：123", ThreadOf("t-deploy").Name);
         Assert.Contains("准备投递到《部署脚本 编号：123》[123]", await ReplyToAsync(run, "123: 总结进度"));
 
         var marked = await HostRun.ToolAsync("codex.chat.mark", new CodexChatMarkRequest("构建流水线", "456"));
         Assert.Contains("构建流水线 编号：456", marked.Payload.Deserialize<CodexChatOperationResult>(IpcJson.Options)!.Message);
-        Assert.Equal("构建流水线 编号：456", Thread("t-build").Name);
+        Assert.Equal("构建流水线 编号：456", ThreadOf("t-build").Name);
 
         var mcp = new StringWriter();
         await ZalvazoMcpServer.RunAsync(new StringReader(
             """{"id":1,"method":"tools/call","params":{"name":"mark_codex_chat","arguments":{"target":"发布说明","code":"789"}}}"""), mcp);
         Assert.Contains("发布说明 编号：789", mcp.ToString());
-        Assert.Equal("发布说明 编号：789", Thread("t-release").Name);
+        Assert.Equal("发布说明 编号：789", ThreadOf("t-release").Name);
     }
 
     [Fact]
@@ -209,7 +209,7 @@ public sealed class HostCodexTests
         Assert.True((await AdapterAsync("adapter.submitted", new AdapterSubmissionRequest("s1", second.DeliveryId))).Success);
         var pushed = await HostRun.ToolAsync("zalvazo.push", new ZalvazoPushRequest("pushed second"));
         Assert.Matches("^codex\\.[0-9A-F]{32}$", pushed.Payload.Deserialize<PushTextResult>(IpcJson.Options)!.DeliveryId);
-        var relay = new InboxRelayStore(new GatewayDatabase(Path.Combine(run.RootDirectory, "gateway.db")), new StorageTestsProtector());
+        var relay = new InboxRelayStore(new GatewayDatabase(Path.Combine(run.RootDirectory, "gateway.db")), new NoSecrets());
         Assert.True(await relay.IsRelayedBySourceMessageIdAsync(second.SourceMessageId));
         Assert.True((await AdapterAsync("adapter.reply", new AdapterReplyRequest("s1", "answer second"))).Success);
         Assert.Equal(["answer first", "pushed second"], await SentAsync(run));
@@ -218,7 +218,7 @@ public sealed class HostCodexTests
     /// <summary>
     /// IsRelayedBySourceMessageIdAsync reads no secrets.
     /// </summary>
-    private sealed class StorageTestsProtector : ISecretProtector
+    private sealed class NoSecrets : ISecretProtector
     {
         public byte[] Protect(byte[] plaintext) => throw new NotSupportedException();
 
