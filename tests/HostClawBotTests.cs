@@ -104,8 +104,9 @@ public sealed class HostClawBotTests
         await UntilStageAsync(view.SessionId, ClawBotBindingStage.Connected);
         var bots = (await IlinkAsync(url, "control/state")).GetProperty("bots").EnumerateArray().ToList();
         Assert.Equal(["alice", "bob"], bots.Select(bot => bot.GetProperty("user_id").GetString()));
-        await HostRun.EventuallyAsync(() => IlinkAsync(url, "control/state"),
+        var polling = await HostRun.EventuallyAsync(() => IlinkAsync(url, "control/state"),
             state => state.GetProperty("bots")[1].GetProperty("polling").GetBoolean());
+        Assert.Equal([false, true], polling.GetProperty("bots").EnumerateArray().Select(bot => bot.GetProperty("polling").GetBoolean()));
     }
 
     [Fact]
@@ -148,11 +149,8 @@ public sealed class HostClawBotTests
         Assert.All(sent, message => Assert.Equal("dave", message.GetProperty("to_user_id").GetString()));
         Assert.All(sent, message => Assert.StartsWith("ctx-", message.GetProperty("context_token").GetString()));
         var texts = sent.Select(message => message.GetProperty("text").GetString()!).ToList();
-        Assert.True(6 == texts.Count, string.Join("\n---\n", texts.Select(text => text[..Math.Min(40, text.Length)])));
-        Assert.Equal("first push", texts[0]);
-        Assert.Equal(["【1/3】", "【2/3】", "【3/3】"], texts[1..4].Select(text => text[..5]));
+        Assert.Equal(["first push", "【1/3】", "【2/3】", "【3/3】", "via mcp", "via --send"], texts.Select(text => text.Split('\n')[0]));
         Assert.Equal(longText, string.Concat(texts[1..4].Select(text => text[6..])));
-        Assert.Equal(["via mcp", "via --send"], texts[4..]);
 
         await IlinkAsync(url, "control/expire_session", new { });
         status = await HostRun.EventuallyAsync(() => StatusAsync(), current => current.ClawBot == ConnectionState.NeedsAttention);

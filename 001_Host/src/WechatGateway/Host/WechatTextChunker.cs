@@ -29,9 +29,9 @@ public static class WechatTextChunker
             }
 
             var preferredBreak = FindPreferredBreak(text, position, length);
-            // A whitespace break found in the last 35% of the window shortens the chunk; otherwise
-            // the hard cut stands.
-            if (preferredBreak > 0) length = preferredBreak;
+            // A whitespace break found in the last 35% of the window shortens a chunk that more
+            // text follows; otherwise the hard cut stands.
+            if (preferredBreak > 0 && position + length < text.Length) length = preferredBreak;
 
             parts.Add(text.Substring(position, length));
             position += length;
