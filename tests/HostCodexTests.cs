@@ -169,7 +169,8 @@ public sealed class HostCodexTests
         var mcp = new StringWriter();
         await ZalvazoMcpServer.RunAsync(new StringReader(
             """{"id":1,"method":"tools/call","params":{"name":"mark_codex_chat","arguments":{"target":"发布说明","code":"789"}}}"""), mcp);
-        Assert.Contains("发布说明 编号：789", mcp.ToString());
+        var text = JsonDocument.Parse(mcp.ToString()).RootElement.GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString();
+        Assert.Contains("发布说明 编号：789", text);
         Assert.Equal("发布说明 编号：789", ThreadOf("t-release").Name);
     }
 

@@ -102,9 +102,13 @@ public sealed class CodexBridgeService
                     SetStatus(online);
                     await RelayAsync(online.ThreadId, cancellationToken);
                 }
-                catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
+                catch (Exception exception)
                 {
-                    reportError("bridge.connect", exception);
+                    // At shutdown whatever was under way just stops.
+                    if (!cancellationToken.IsCancellationRequested)
+                    {
+                        reportError("bridge.connect", exception);
+                    }
                 }
 
                 if (cancellationToken.IsCancellationRequested)
@@ -220,6 +224,7 @@ public sealed class CodexBridgeService
             }
         }
 
+        cancellationToken.ThrowIfCancellationRequested();
         throw new IOException("The Codex app-server connection ended.");
     }
 
