@@ -169,7 +169,7 @@ public sealed class ClawBotRulesTests
         var credential = await credentials.ReplaceActiveAsync("bot2", "live", "https://base.example", "user");
         status = await HostRun.EventuallyAsync(() => Task.FromResult(receiver.Snapshot), current => current.State == ConnectionState.Online, 10);
         Assert.True(status.HasCredential);
-        Assert.Equal("ctx-1", await contexts.GetContextTokenAsync(credential.Id, "user"));
+        Assert.Equal("ctx-1", await HostRun.EventuallyAsync(() => contexts.GetContextTokenAsync(credential.Id, "user"), token => token is not null, 10));
         Assert.Equal("cursor-1", await new ReceiverStateStore(database).GetCursorAsync(credential.Id));
 
         await stop.CancelAsync();
