@@ -39,19 +39,7 @@ public sealed class CodexAppServerConnection(
             method => eventReporter($"server_request.declined {method}"));
         try
         {
-            await process.RequestAsync(
-                "initialize",
-                new JsonObject
-                {
-                    ["clientInfo"] = new JsonObject
-                    {
-                        ["name"] = "wechat_gateway",
-                        ["title"] = "WechatGateway",
-                        ["version"] = options.ClientVersion
-                    }
-                },
-                cancellationToken);
-            await process.NotifyAsync("initialized", cancellationToken);
+            await process.InitializeAsync("wechat_gateway", options.ClientVersion, cancellationToken);
 
             JsonObject? opened = null;
             if (options.ResumeExisting && !string.IsNullOrWhiteSpace(options.InitialThreadId))

@@ -118,6 +118,27 @@ internal sealed class CodexAppServerProcess : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// The app-server handshake: initialize with this client's info, then the initialized
+    /// notification.
+    /// </summary>
+    public async Task InitializeAsync(string clientName, string version, CancellationToken cancellationToken)
+    {
+        await RequestAsync(
+            "initialize",
+            new JsonObject
+            {
+                ["clientInfo"] = new JsonObject
+                {
+                    ["name"] = clientName,
+                    ["title"] = "WechatGateway",
+                    ["version"] = version
+                }
+            },
+            cancellationToken);
+        await NotifyAsync("initialized", cancellationToken);
+    }
+
     public Task NotifyAsync(string method, CancellationToken cancellationToken) =>
         WriteAsync(new JsonObject { ["method"] = method }, cancellationToken);
 

@@ -154,19 +154,10 @@ public sealed class CodexDesktopAppToolsClient : ICodexDesktopChatClient, IAsync
             executable, workingDirectory, GatewayProxyConfiguration.ResolveCodexProxy(), (_, _) => { }, _ => { });
         try
         {
-            await process.RequestAsync(
-                "initialize",
-                new JsonObject
-                {
-                    ["clientInfo"] = new JsonObject
-                    {
-                        ["name"] = "wechat_gateway_desktop_tools",
-                        ["title"] = "WechatGateway",
-                        ["version"] = typeof(CodexDesktopAppToolsClient).Assembly.GetName().Version?.ToString() ?? "0.0.0"
-                    }
-                },
+            await process.InitializeAsync(
+                "wechat_gateway_desktop_tools",
+                typeof(CodexDesktopAppToolsClient).Assembly.GetName().Version?.ToString() ?? "0.0.0",
                 cancellationToken);
-            await process.NotifyAsync("initialized", cancellationToken);
             return process;
         }
         catch
