@@ -203,7 +203,7 @@ internal class Program
                 initialCredential.IsUnreadable);
 
             // Builds the status snapshot served on both the control and tool pipes. The host state
-            // is always Connected, since answering at all means the host is up.
+            // is always Online, since answering at all means the host is up.
             async Task<GatewayStatus> ReadStatusAsync(CancellationToken cancellationToken)
             {
                 var binding = bindingCoordinator.Snapshot;

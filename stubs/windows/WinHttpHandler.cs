@@ -8,8 +8,6 @@ namespace System.Net.Http;
 internal enum WindowsProxyUsePolicy
 {
     DoNotUseProxy,
-    UseWinHttpProxy,
-    UseWinInetProxy,
     UseCustomProxy
 }
 

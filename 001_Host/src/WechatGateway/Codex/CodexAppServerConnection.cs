@@ -31,16 +31,17 @@ public sealed class CodexAppServerConnection(
     {
         await DisconnectAsync(cancellationToken);
         var session = Channel.CreateUnbounded<CodexOutputEvent>();
-        var process = CodexAppServerProcess.Start(
+        var process = await CodexAppServerProcess.StartAsync(
             options.Executable,
             options.WorkingDirectory,
             options.ProxyUrl,
+            "wechat_gateway",
+            options.ClientVersion,
             OnNotification,
-            method => eventReporter($"server_request.declined {method}"));
+            method => eventReporter($"server_request.declined {method}"),
+            cancellationToken);
         try
         {
-            await process.InitializeAsync("wechat_gateway", options.ClientVersion, cancellationToken);
-
             JsonObject? opened = null;
             if (options.ResumeExisting && !string.IsNullOrWhiteSpace(options.InitialThreadId))
             {

@@ -40,15 +40,19 @@ internal sealed class CodexAppServerProcess : IAsyncDisposable
     public Task Exited { get; }
 
     /// <summary>
-    /// Starts `executable app-server` in workingDirectory; a .cmd/.bat runs through cmd.exe /c. A
-    /// proxy is passed as HTTPS_PROXY and HTTP_PROXY.
+    /// Starts `executable app-server` in workingDirectory (a .cmd/.bat runs through cmd.exe /c; a
+    /// proxy is passed as HTTPS_PROXY and HTTP_PROXY) and does the handshake: initialize with this
+    /// client's info, then the initialized notification. A failed handshake ends the process.
     /// </summary>
-    public static CodexAppServerProcess Start(
+    public static async Task<CodexAppServerProcess> StartAsync(
         string executable,
         string workingDirectory,
         string? proxyUrl,
+        string clientName,
+        string version,
         Action<string, JsonObject> onNotification,
-        Action<string> onServerRequest)
+        Action<string> onServerRequest,
+        CancellationToken cancellationToken)
     {
         var isScript = OperatingSystem.IsWindows()
             && (executable.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase)
@@ -78,9 +82,32 @@ internal sealed class CodexAppServerProcess : IAsyncDisposable
             startInfo.Environment["HTTP_PROXY"] = proxyUrl;
         }
 
-        var process = Process.Start(startInfo)
-            ?? throw new InvalidOperationException("The Codex app-server did not start.");
-        return new CodexAppServerProcess(process, onNotification, onServerRequest);
+        var server = new CodexAppServerProcess(
+            Process.Start(startInfo) ?? throw new InvalidOperationException("The Codex app-server did not start."),
+            onNotification,
+            onServerRequest);
+        try
+        {
+            await server.RequestAsync(
+                "initialize",
+                new JsonObject
+                {
+                    ["clientInfo"] = new JsonObject
+                    {
+                        ["name"] = clientName,
+                        ["title"] = "WechatGateway",
+                        ["version"] = version
+                    }
+                },
+                cancellationToken);
+            await server.WriteAsync(new JsonObject { ["method"] = "initialized" }, cancellationToken);
+            return server;
+        }
+        catch
+        {
+            await server.DisposeAsync();
+            throw;
+        }
     }
 
     /// <summary>
@@ -117,30 +144,6 @@ internal sealed class CodexAppServerProcess : IAsyncDisposable
             pending.TryRemove(id, out _);
         }
     }
-
-    /// <summary>
-    /// The app-server handshake: initialize with this client's info, then the initialized
-    /// notification.
-    /// </summary>
-    public async Task InitializeAsync(string clientName, string version, CancellationToken cancellationToken)
-    {
-        await RequestAsync(
-            "initialize",
-            new JsonObject
-            {
-                ["clientInfo"] = new JsonObject
-                {
-                    ["name"] = clientName,
-                    ["title"] = "WechatGateway",
-                    ["version"] = version
-                }
-            },
-            cancellationToken);
-        await NotifyAsync("initialized", cancellationToken);
-    }
-
-    public Task NotifyAsync(string method, CancellationToken cancellationToken) =>
-        WriteAsync(new JsonObject { ["method"] = method }, cancellationToken);
 
     public async ValueTask DisposeAsync()
     {

@@ -178,7 +178,14 @@ public sealed class CodexBridgeService
                 if (DateTimeOffset.UtcNow >= nextReplyRetry)
                 {
                     nextReplyRetry = DateTimeOffset.UtcNow + ReplyRetryInterval;
-                    await RetryUnsentRepliesAsync(relay.Token);
+                    await RetryUnsentRepliesAsync(
+                        outboundDeliveryStore,
+                        pushService,
+                        inboxRelayStore.IsRelayedBySourceMessageIdAsync,
+                        inboxRelayStore.MarkRelayedBySourceMessageIdAsync,
+                        reportError,
+                        "bridge.reply_retry",
+                        relay.Token);
                 }
 
                 var message = await inboxRelayStore.ClaimNextAsync(relay.Token);
@@ -346,7 +353,7 @@ public sealed class CodexBridgeService
         {
             await inboxRelayStore.MarkRelayedAsync(rowId, cancellationToken);
         }
-        else if ((await outboundDeliveryStore.ListUnsentCodexRepliesAsync(cancellationToken)).Any(reply => reply.DeliveryId == deliveryId))
+        else if (await outboundDeliveryStore.IsUnsentCodexReplyAsync(deliveryId, cancellationToken))
         {
             await inboxRelayStore.MarkAwaitingReplyAsync(rowId, cancellationToken);
         }
@@ -357,15 +364,23 @@ public sealed class CodexBridgeService
     }
 
     /// <summary>
-    /// Resends Codex replies left pending or failed (for example across a restart).
+    /// Resends Codex replies left pending or failed (for example across a restart), except those
+    /// whose source message isAnswered already; markSent gets the source message of each one sent.
     /// </summary>
-    private async Task RetryUnsentRepliesAsync(CancellationToken cancellationToken)
+    internal static async Task RetryUnsentRepliesAsync(
+        OutboundDeliveryStore outboundDeliveryStore,
+        IClawBotPushService pushService,
+        Func<string, CancellationToken, Task<bool>> isAnswered,
+        Func<string, CancellationToken, Task> markSent,
+        Action<string, Exception> reportError,
+        string operation,
+        CancellationToken cancellationToken)
     {
         try
         {
             foreach (var reply in await outboundDeliveryStore.ListUnsentCodexRepliesAsync(cancellationToken))
             {
-                if (await inboxRelayStore.IsRelayedBySourceMessageIdAsync(reply.SourceMessageId, cancellationToken))
+                if (await isAnswered(reply.SourceMessageId, cancellationToken))
                 {
                     continue;
                 }
@@ -373,13 +388,13 @@ public sealed class CodexBridgeService
                 var result = await pushService.SendCodexReplyAsync(reply.DeliveryId, reply.SourceMessageId, reply.Text, cancellationToken);
                 if (result.Accepted)
                 {
-                    await inboxRelayStore.MarkRelayedBySourceMessageIdAsync(reply.SourceMessageId, cancellationToken);
+                    await markSent(reply.SourceMessageId, cancellationToken);
                 }
             }
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            reportError("bridge.reply_retry", exception);
+            reportError(operation, exception);
         }
     }
 

@@ -43,7 +43,14 @@ public sealed class CodexDesktopAdapterService(
                 ConnectionState.Online, null, "Codex 桌面适配器已就绪。", "codex_adapter_ready", now, now);
             while (true)
             {
-                await RetryQueuedRepliesAsync(cancellationToken);
+                await CodexBridgeService.RetryUnsentRepliesAsync(
+                    outboundDeliveryStore,
+                    pushService,
+                    (_, _) => Task.FromResult(false),
+                    store.MarkReplyDeliveredBySourceMessageIdAsync,
+                    errorReporter,
+                    "adapter.reply_retry",
+                    cancellationToken);
                 await Task.Delay(ReplyRetryInterval, cancellationToken);
             }
         }
@@ -110,7 +117,7 @@ public sealed class CodexDesktopAdapterService(
         }
 
         var errorCode = result.ErrorCode ?? "CLAWBOT_SEND_FAILED";
-        if (await IsQueuedForRetryAsync(replyId))
+        if (await outboundDeliveryStore.IsUnsentCodexReplyAsync(replyId, CancellationToken.None))
         {
             await store.MarkReplyQueuedAsync(completion.DeliveryId, errorCode, CancellationToken.None);
             return new CodexDesktopAdapterReplyResult(true, "reply_queued", completion.DeliveryId, result.ErrorMessage);
@@ -118,28 +125,5 @@ public sealed class CodexDesktopAdapterService(
 
         await store.MarkFailedAsync(completion.DeliveryId, errorCode, CancellationToken.None);
         return new CodexDesktopAdapterReplyResult(false, "failed", completion.DeliveryId, result.ErrorMessage);
-    }
-
-    private async Task<bool> IsQueuedForRetryAsync(string replyId) =>
-        (await outboundDeliveryStore.ListUnsentCodexRepliesAsync(CancellationToken.None))
-        .Any(reply => reply.DeliveryId == replyId);
-
-    private async Task RetryQueuedRepliesAsync(CancellationToken cancellationToken)
-    {
-        try
-        {
-            foreach (var reply in await outboundDeliveryStore.ListUnsentCodexRepliesAsync(cancellationToken))
-            {
-                var result = await pushService.SendCodexReplyAsync(reply.DeliveryId, reply.SourceMessageId, reply.Text, cancellationToken);
-                if (result.Accepted)
-                {
-                    await store.MarkReplyDeliveredBySourceMessageIdAsync(reply.SourceMessageId, cancellationToken);
-                }
-            }
-        }
-        catch (Exception exception) when (exception is not OperationCanceledException)
-        {
-            errorReporter("adapter.reply_retry", exception);
-        }
     }
 }

@@ -127,7 +127,15 @@ public sealed class CodexDesktopAppToolsClient : ICodexDesktopChatClient, IAsync
                     server = null;
                 }
 
-                server = await StartAsync(cancellationToken);
+                server = await CodexAppServerProcess.StartAsync(
+                    CodexExecutableLocator.Find() ?? throw new InvalidOperationException("Codex was not found; set WECHAT_GATEWAY_CODEX_PATH."),
+                    Program.ResolveCodexWorkingDirectory(null),
+                    GatewayProxyConfiguration.ResolveCodexProxy(),
+                    "wechat_gateway_desktop_tools",
+                    typeof(CodexDesktopAppToolsClient).Assembly.GetName().Version?.ToString() ?? "0.0.0",
+                    (_, _) => { },
+                    _ => { },
+                    cancellationToken);
             }
 
             return await server.RequestAsync(method, parameters, cancellationToken);
@@ -135,35 +143,6 @@ public sealed class CodexDesktopAppToolsClient : ICodexDesktopChatClient, IAsync
         finally
         {
             gate.Release();
-        }
-    }
-
-    /// <summary>
-    /// Finds Codex with CodexExecutableLocator and runs it in WECHAT_GATEWAY_CODEX_CWD, else the
-    /// user profile, with the Codex proxy from the environment.
-    /// </summary>
-    private static async Task<CodexAppServerProcess> StartAsync(CancellationToken cancellationToken)
-    {
-        var executable = CodexExecutableLocator.Find()
-            ?? throw new InvalidOperationException("Codex was not found; set WECHAT_GATEWAY_CODEX_PATH.");
-        var configured = Environment.GetEnvironmentVariable("WECHAT_GATEWAY_CODEX_CWD");
-        var workingDirectory = !string.IsNullOrWhiteSpace(configured) && Directory.Exists(configured)
-            ? Path.GetFullPath(configured)
-            : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        var process = CodexAppServerProcess.Start(
-            executable, workingDirectory, GatewayProxyConfiguration.ResolveCodexProxy(), (_, _) => { }, _ => { });
-        try
-        {
-            await process.InitializeAsync(
-                "wechat_gateway_desktop_tools",
-                typeof(CodexDesktopAppToolsClient).Assembly.GetName().Version?.ToString() ?? "0.0.0",
-                cancellationToken);
-            return process;
-        }
-        catch
-        {
-            await process.DisposeAsync();
-            throw;
         }
     }
 }
