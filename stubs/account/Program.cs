@@ -9,7 +9,17 @@ using System.Text.Json;
 
 var portIndex = Array.IndexOf(args, "--port");
 var port = portIndex >= 0 && portIndex + 1 < args.Length ? int.Parse(args[portIndex + 1]) : 0;
-var listener = Listen(port, out var url);
+if (port == 0)
+{
+    using var probe = new TcpListener(IPAddress.Loopback, 0);
+    probe.Start();
+    port = ((IPEndPoint)probe.LocalEndpoint).Port;
+}
+
+var url = $"http://127.0.0.1:{port}/";
+var listener = new HttpListener();
+listener.Prefixes.Add(url);
+listener.Start();
 Console.WriteLine($"listening {url}");
 var book = new AccountBook();
 while (true)
@@ -67,34 +77,6 @@ async Task HandleAsync(HttpListenerContext context)
 static async Task<T> ReadAsync<T>(HttpListenerRequest request) =>
     await JsonSerializer.DeserializeAsync<T>(request.InputStream, AccountBook.Json)
     ?? throw new JsonException("Empty body.");
-
-static HttpListener Listen(int port, out string url)
-{
-    for (var attempt = 0; ; attempt++)
-    {
-        var chosen = port;
-        if (chosen == 0)
-        {
-            // HttpListener cannot bind port 0, so a free port is found first (retried if taken meanwhile).
-            using var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            chosen = ((IPEndPoint)probe.LocalEndpoint).Port;
-        }
-
-        url = $"http://127.0.0.1:{chosen}/";
-        var listener = new HttpListener();
-        listener.Prefixes.Add(url);
-        try
-        {
-            listener.Start();
-            return listener;
-        }
-        catch (HttpListenerException) when (port == 0 && attempt < 10)
-        {
-            listener.Close();
-        }
-    }
-}
 
 record LoginRequest(string Email, string Password, string DeviceId, string? DeviceName, string? Workbench);
 record SyncRequest(string? Workbench);

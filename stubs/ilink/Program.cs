@@ -1,75 +1,35 @@
 // Stand-in for the iLink (WeChat ClawBot) bot server, used for local runs and tests: hosts
 // IlinkServer on http://127.0.0.1:PORT/ only. Usage:
-//   WechatGateway.IlinkStub --port N [--long-poll-seconds S] [--exit-on-stdin-close]
+//   WechatGateway.IlinkStub --port N [--long-poll-seconds S]
 // (N = 0 picks a free port). Prints "listening http://127.0.0.1:PORT/" once it accepts requests.
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json.Nodes;
 using WechatGateway.IlinkStub;
 
-int requestedPort = 0;
-double longPollSeconds = 35;
-bool exitOnStdinClose = false;
-try
+var port = int.Parse(Option("--port") ?? "0", CultureInfo.InvariantCulture);
+if (port == 0)
 {
-    for (int i = 0; i < args.Length; i++)
-    {
-        switch (args[i])
-        {
-            case "--port": requestedPort = int.Parse(args[++i], CultureInfo.InvariantCulture); break;
-            case "--long-poll-seconds": longPollSeconds = double.Parse(args[++i], CultureInfo.InvariantCulture); break;
-            case "--exit-on-stdin-close": exitOnStdinClose = true; break;
-            default: throw new ArgumentException($"unknown argument {args[i]}");
-        }
-    }
-    if (requestedPort is < 0 or > 65535 || longPollSeconds < 0) throw new ArgumentException("bad port or wait");
-}
-catch (Exception ex) when (ex is ArgumentException or FormatException or IndexOutOfRangeException or OverflowException)
-{
-    Console.Error.WriteLine($"{ex.Message}\nusage: WechatGateway.IlinkStub --port N [--long-poll-seconds S] [--exit-on-stdin-close]");
-    return 2;
+    using var probe = new TcpListener(IPAddress.Loopback, 0);
+    probe.Start();
+    port = ((IPEndPoint)probe.LocalEndpoint).Port;
 }
 
-HttpListener? listener = null;
-int port = requestedPort;
-for (int attempt = 0; listener is null; attempt++)
+var url = $"http://127.0.0.1:{port}/";
+var listener = new HttpListener();
+listener.Prefixes.Add(url);
+listener.Start();
+var server = new IlinkServer(url, TimeSpan.FromSeconds(double.Parse(Option("--long-poll-seconds") ?? "35", CultureInfo.InvariantCulture)));
+Console.WriteLine($"listening {url}");
+while (true)
 {
-    if (requestedPort == 0)
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-    }
-    var candidate = new HttpListener();
-    candidate.Prefixes.Add($"http://127.0.0.1:{port}/");
-    try { candidate.Start(); listener = candidate; }
-    catch (HttpListenerException) when (requestedPort == 0 && attempt < 10) { candidate.Close(); }
-}
-
-var server = new IlinkServer($"http://127.0.0.1:{port}/", TimeSpan.FromSeconds(longPollSeconds));
-using var stop = new CancellationTokenSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
-using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop.Cancel(); });
-if (exitOnStdinClose)
-    _ = Task.Run(() => { while (Console.In.ReadLine() is not null) { } stop.Cancel(); });
-stop.Token.Register(() => { try { listener.Stop(); } catch (ObjectDisposedException) { } });
-
-Console.Out.WriteLine($"listening http://127.0.0.1:{port}/");
-Console.Out.Flush();
-
-while (!stop.IsCancellationRequested)
-{
-    HttpListenerContext context;
-    try { context = await listener.GetContextAsync(); }
-    catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException) { break; }
+    var context = await listener.GetContextAsync();
     _ = Task.Run(() => ServeAsync(context));
 }
-listener.Close();
-return 0;
+
+string? Option(string name) => args.SkipWhile(arg => arg != name).ElementAtOrDefault(1);
 
 async Task ServeAsync(HttpListenerContext context)
 {
@@ -78,15 +38,14 @@ async Task ServeAsync(HttpListenerContext context)
     JsonNode body;
     try
     {
-        string text;
-        using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
-            text = await reader.ReadToEndAsync();
-        (status, body) = await server.HandleAsync(request.HttpMethod, request.Url!.AbsolutePath, request.QueryString, request.Headers, text);
+        using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
+        (status, body) = await server.HandleAsync(request.HttpMethod, request.Url!.AbsolutePath, request.QueryString, request.Headers, await reader.ReadToEndAsync());
     }
     catch (Exception ex)
     {
-        (status, body) = (500, new JsonObject { ["ok"] = false, ["error"] = ex.Message });
+        (status, body) = (500, new JsonObject { ["error"] = ex.Message });
     }
+
     try
     {
         var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
@@ -96,5 +55,8 @@ async Task ServeAsync(HttpListenerContext context)
         await context.Response.OutputStream.WriteAsync(bytes);
         context.Response.Close();
     }
-    catch (Exception) { context.Response.Abort(); } // the caller went away during a long poll
+    catch (Exception)
+    {
+        context.Response.Abort(); // the caller went away during a long poll
+    }
 }
