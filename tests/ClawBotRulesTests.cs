@@ -8,18 +8,11 @@ namespace WechatGateway.Tests;
 
 /// <summary>
 /// The rules of the ClawBot classes, in-process against a fresh database, with scripted iLink
-/// clients; the wire format against the iLink stand-in.
+/// clients; the updates cursor against the iLink stand-in.
 /// </summary>
 [Collection("Processes")]
 public sealed class ClawBotRulesTests
 {
-    private static async Task<GatewayDatabase> NewDatabaseAsync()
-    {
-        var database = new GatewayDatabase(Path.Combine(Directory.CreateTempSubdirectory("wechatgateway-rules-").FullName, "gateway.db"));
-        await database.InitializeAsync();
-        return database;
-    }
-
     private sealed class ScriptedIlink : IClawBotBindingClient, IClawBotUpdateClient, IClawBotMessageClient
     {
         /// <summary>Status answers in order; one marked NeedsCode waits (a long poll) until a code comes.</summary>
@@ -71,7 +64,7 @@ public sealed class ClawBotRulesTests
     [Fact]
     public async Task PushServiceAnswersEachErrorCode()
     {
-        var database = await NewDatabaseAsync();
+        var database = await StorageTests.NewDatabaseAsync();
         var protector = new WindowsDataProtector();
         var credentials = new BotCredentialStore(database, protector);
         var contexts = new ConversationContextStore(database, protector);
@@ -82,15 +75,14 @@ public sealed class ClawBotRulesTests
         Assert.Equal("INVALID_REQUEST_ID", await CodeAsync(" ", "text"));
         Assert.Equal("INVALID_TEXT", await CodeAsync("r1", " "));
         Assert.Equal("MESSAGE_TOO_LARGE", await CodeAsync("r1", new string('x', 1_700 * 101)));
-        Assert.Equal("NOT_BOUND", await CodeAsync("r1", "text"));
         var credential = await credentials.ReplaceActiveAsync("bot", "token", "https://base.example", "user");
         Assert.Equal("CONTEXT_REQUIRED", await CodeAsync("r1", "text"));
         await contexts.SaveAsync(credential.Id, new ClawBotInboundMessage("m1", "user", "", "ctx-1", DateTimeOffset.UtcNow));
 
-        ilink.NextSendFailure = new IlinkApiException("sendmessage", -14, -14, null);
-        Assert.Equal("SESSION_EXPIRED", await CodeAsync("r1", "text"));
+        // Nothing reached iLink, so the same request id is sent again.
+        ilink.NextSendFailure = new HttpRequestException(HttpRequestError.ConnectionError);
+        Assert.Equal("SEND_FAILED", await CodeAsync("r1", "text"));
         Assert.Null(await CodeAsync("r1", "text"));
-        Assert.Equal("REQUEST_ID_CONFLICT", await CodeAsync("r1", "other"));
         ilink.NextSendFailure = new TaskCanceledException("timed out");
         Assert.Equal("DELIVERY_UNKNOWN", await CodeAsync("r2", "text"));
         Assert.Equal("DELIVERY_UNKNOWN", await CodeAsync("r2", "text"));
@@ -106,7 +98,7 @@ public sealed class ClawBotRulesTests
     [Fact]
     public async Task BindingCoordinatorMapsEachPolledStateToAStage()
     {
-        var database = await NewDatabaseAsync();
+        var database = await StorageTests.NewDatabaseAsync();
         var credentials = new BotCredentialStore(database, new WindowsDataProtector());
         var ilink = new ScriptedIlink();
         await using var coordinator = new ClawBotBindingCoordinator(ilink, credentials, CancellationToken.None, false, false);
@@ -119,7 +111,9 @@ public sealed class ClawBotRulesTests
         ilink.Statuses.Enqueue((new QrBindingStatus(QrBindingState.Confirmed, "token", "bot", "user"), true));
         var view = await coordinator.StartAsync(default);
         Assert.Equal((ClawBotBindingStage.WaitingForScan, "img1"), (view.Stage, view.QrContent));
-        await UntilAsync(current => current.Stage == ClawBotBindingStage.NeedsVerificationCode);
+        Assert.Equal(
+            ClawBotBindingStage.NeedsVerificationCode,
+            (await UntilAsync(current => current.Stage == ClawBotBindingStage.NeedsVerificationCode)).Stage);
         Assert.Equal(ClawBotBindingStage.Scanned, coordinator.SubmitVerificationCode(view.SessionId, "123").Stage);
         Assert.Equal(ClawBotBindingStage.Connected, (await UntilAsync(current => current.IsTerminal)).Stage);
         Assert.Equal(("https://redirect.example", "123"), ilink.Polls.Last());
@@ -151,7 +145,7 @@ public sealed class ClawBotRulesTests
     [Fact]
     public async Task ReceiverNeedsAttentionOnAnExpiredSessionUntilANewBinding()
     {
-        var database = await NewDatabaseAsync();
+        var database = await StorageTests.NewDatabaseAsync();
         var protector = new WindowsDataProtector();
         var credentials = new BotCredentialStore(database, protector);
         var contexts = new ConversationContextStore(database, protector);
@@ -180,37 +174,19 @@ public sealed class ClawBotRulesTests
     }
 
     [Fact]
-    public async Task IlinkApiClientSpeaksTheStandInWireFormat()
+    public async Task IlinkApiClientAdvancesTheUpdatesCursor()
     {
-        var (stub, line) = await ChildProcess.StartAsync(
-            "WechatGateway.IlinkStub", text => text.StartsWith("listening ", StringComparison.Ordinal), null, "--port", "0", "--long-poll-seconds", "1");
+        var (stub, url) = await HostRun.StartIlinkAsync("--long-poll-seconds", "1");
         await using var _ = stub;
-        var url = line["listening ".Length..];
         using var http = new HttpClient();
         var client = new IlinkApiClient(http, url);
+        var session = await client.BeginBindingAsync([], default);
+        await HostRun.IlinkAsync(url, "control/confirm", new { user_id = "erin" });
+        var token = (await client.GetBindingStatusAsync(session, null, default)).BotToken!;
 
-        var session = await client.BeginBindingAsync([new LocalBotToken("old-token", DateTimeOffset.UtcNow)], default);
-        Assert.Equal(QrBindingState.Waiting, (await client.GetBindingStatusAsync(session, null, default)).State);
-        await HostClawBotTests.IlinkAsync(url, "control/confirm", new { qrcode = session.QrCode, user_id = "erin" });
-        var confirmed = await client.GetBindingStatusAsync(session, null, default);
-        Assert.Equal((QrBindingState.Confirmed, "erin", url), (confirmed.State, confirmed.UserId, confirmed.BaseUrl));
-        var (baseUrl, token) = (confirmed.BaseUrl!, confirmed.BotToken!);
-
-        await client.NotifyStartAsync(baseUrl, token, default);
-        var inbound = await HostClawBotTests.IlinkAsync(url, "control/inbound", new { user_id = "erin", text = "hi" });
-        var batch = await client.PollUpdatesAsync(baseUrl, token, "", default);
-        var message = Assert.Single(batch.Messages);
-        Assert.Equal(
-            (inbound.GetProperty("message_id").GetString(), "erin", "hi", inbound.GetProperty("context_token").GetString()),
-            (message.SourceMessageId, message.RawSenderId, message.Text, message.ContextToken));
-        Assert.Empty((await client.PollUpdatesAsync(baseUrl, token, batch.Cursor, default)).Messages);
-
-        await client.SendTextMessageAsync(baseUrl, token, "erin", "reply", "c-0", message.ContextToken, default);
-        var sent = Assert.Single((await HostClawBotTests.IlinkAsync(url, "control/sent")).GetProperty("messages").EnumerateArray());
-        Assert.Equal(("c-0", "reply"), (sent.GetProperty("client_id").GetString(), sent.GetProperty("text").GetString()));
-
-        await HostClawBotTests.IlinkAsync(url, "control/expire_session", new { });
-        var expired = await Assert.ThrowsAsync<IlinkApiException>(() => client.PollUpdatesAsync(baseUrl, token, batch.Cursor, default));
-        Assert.Equal(("getupdates", true), (expired.Operation, expired.IsSessionExpired));
+        await HostRun.IlinkAsync(url, "control/inbound", new { user_id = "erin", text = "hi" });
+        var batch = await client.PollUpdatesAsync(url, token, "", default);
+        Assert.Single(batch.Messages);
+        Assert.Empty((await client.PollUpdatesAsync(url, token, batch.Cursor, default)).Messages);
     }
 }

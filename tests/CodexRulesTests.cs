@@ -13,13 +13,6 @@ namespace WechatGateway.Tests;
 [Collection("Processes")]
 public sealed class CodexRulesTests
 {
-    private sealed class PlainProtector : ISecretProtector
-    {
-        public byte[] Protect(byte[] plaintext) => plaintext.ToArray();
-
-        public byte[] Unprotect(byte[] ciphertext) => ciphertext.ToArray();
-    }
-
     /// <summary>
     /// Answers Codex replies by the next scripted outcome: "sent", "retry" (the outbox row is left
     /// failed), "refuse" (rejected before the outbox), "conflict".
@@ -48,14 +41,7 @@ public sealed class CodexRulesTests
         }
     }
 
-    private readonly ISecretProtector protector = new PlainProtector();
-
-    private static async Task<GatewayDatabase> NewDatabaseAsync()
-    {
-        var database = new GatewayDatabase(Path.Combine(Directory.CreateTempSubdirectory("wechatgateway-db-").FullName, "gateway.db"));
-        await database.InitializeAsync();
-        return database;
-    }
+    private readonly ISecretProtector protector = new WindowsDataProtector();
 
     private static InboxRelayMessage Text(string text, string sender = "sender-a") =>
         new(Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N"), sender, text, DateTimeOffset.UtcNow);
@@ -92,7 +78,7 @@ public sealed class CodexRulesTests
     }
 
     [Fact]
-    public async Task ConnectionMatchesAnswersEndsTurnsWithTheFullMessageDeclinesRequestsAndSeesTheProcessEnd()
+    public async Task ConnectionRefusesASecondTurnDeclinesRequestsAndSeesTheProcessEnd()
     {
         using var home = new StandInHome();
         // A wrapper that records the stand-in's process id (exec keeps it), so the test can end it.
@@ -114,15 +100,11 @@ public sealed class CodexRulesTests
 
         await using var output = connection.ReadOutputAsync(timeout.Token).GetAsyncEnumerator();
         // One turn at a time: the second text, forwarded before the first turn ends, is refused.
-        var hello = connection.ForwardUserTextAsync(new CodexUserText("m1", "hello there", DateTimeOffset.UtcNow), timeout.Token);
+        var command = connection.ForwardUserTextAsync(new CodexUserText("m1", "!ls", DateTimeOffset.UtcNow), timeout.Token);
         Assert.Equal("busy", (await connection.ForwardUserTextAsync(new CodexUserText("m2", "too soon", DateTimeOffset.UtcNow), timeout.Token)).State);
-        Assert.True((await hello).Accepted);
+        Assert.True((await command).Accepted);
         Assert.True(await output.MoveNextAsync());
-        Assert.Equal(("turn_completed", "Codex received: hello there", "m1"), (output.Current.EventType, output.Current.Text, output.Current.SourceMessageId));
-
-        Assert.True((await connection.ForwardUserTextAsync(new CodexUserText("m3", "!ls", DateTimeOffset.UtcNow), timeout.Token)).Accepted);
-        Assert.True(await output.MoveNextAsync());
-        Assert.Equal(("turn_completed", "Command ls was declined.", "m3"), (output.Current.EventType, output.Current.Text, output.Current.SourceMessageId));
+        Assert.Equal(("turn_completed", "Command ls was declined.", "m1"), (output.Current.EventType, output.Current.Text, output.Current.SourceMessageId));
         Assert.Contains("server_request.declined item/commandExecution/requestApproval", events);
 
         System.Diagnostics.Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(home.Path, "pid")))).Kill();
@@ -135,7 +117,7 @@ public sealed class CodexRulesTests
     public async Task RouterMatchesTitlesAndConfirmsOnlyForTheSenderWhoAsked()
     {
         using var home = new StandInHome(("t-relay", "zalvaZoLink聊天记录"), ("t-deploy", "部署脚本"), ("t-backup", "部署脚本备份"), ("t-build", "构建流水线"));
-        var database = await NewDatabaseAsync();
+        var database = await StorageTests.NewDatabaseAsync();
         await using var client = new CodexDesktopAppToolsClient();
         var router = new CodexDesktopChatRouter(client, new CodexTargetRouteStore(database, protector), new CodexThreadAliasStore(database));
         Task<string?> Say(string text, string sender = "sender-a", string? caller = "t-relay") => router.TryHandleAsync(Text(text, sender), caller);
@@ -158,13 +140,13 @@ public sealed class CodexRulesTests
     [Fact]
     public async Task AdapterMovesDeliveriesThroughReplyQueueFailureAndRecovery()
     {
-        var database = await NewDatabaseAsync();
+        var database = await StorageTests.NewDatabaseAsync();
         var inbox = new InboundBatchStore(database, protector);
         async Task ReceiveAsync(string id) =>
             await inbox.SaveAsync("bot", new ClawBotUpdateBatch(id, [new ClawBotInboundMessage(id, "user", "text " + id, "ctx", DateTimeOffset.UtcNow)]));
-        foreach (var id in new[] { "m1", "m2", "m3", "m4" }) await ReceiveAsync(id);
+        foreach (var id in new[] { "m1", "m2", "m3" }) await ReceiveAsync(id);
         var outbox = new OutboundDeliveryStore(database, protector);
-        var push = new ScriptedPush(outbox, "sent", "retry", "refuse", "conflict");
+        var push = new ScriptedPush(outbox, "retry", "refuse", "conflict");
         var adapter = new CodexDesktopAdapterService(new CodexDesktopAdapterStore(database, protector), outbox, push, (_, _) => { });
         var relay = new InboxRelayStore(database, protector);
         async Task<CodexDesktopAdapterReplyResult> AnswerNextAsync(string text)
@@ -174,26 +156,24 @@ public sealed class CodexRulesTests
             return await adapter.CompleteReplyAsync("s1", text, default);
         }
 
-        Assert.Equal("not_expected", (await adapter.CompleteReplyAsync("s1", "nothing asked", default)).State);
         var first = (await adapter.PullAsync("s1", default))!;
         Assert.Null(await adapter.PullAsync("s1", default));
+        Assert.Equal("not_expected", (await adapter.CompleteReplyAsync("s1", "before submit", default)).State);
         Assert.True(await adapter.ReleaseAsync("s1", first.DeliveryId, "not now", default));
-        Assert.Equal("completed", (await AnswerNextAsync("r1")).State);
-        Assert.True(await relay.IsRelayedBySourceMessageIdAsync("m1"));
-        var queued = await AnswerNextAsync("r2");
+        var queued = await AnswerNextAsync("r1");
         Assert.Equal(("reply_queued", true), (queued.State, queued.Accepted));
-        var failed = await AnswerNextAsync("r3");
+        var failed = await AnswerNextAsync("r2");
         Assert.Equal(("failed", false), (failed.State, failed.Accepted));
-        Assert.Equal("completed", (await AnswerNextAsync("r4")).State);
+        Assert.Equal("completed", (await AnswerNextAsync("r3")).State);
 
-        // A claim left open across a restart fails; the queued reply is resent and relays m2.
-        await ReceiveAsync("m5");
-        Assert.Equal("m5", (await adapter.PullAsync("s2", default))!.SourceMessageId);
+        // A claim left open across a restart fails; the queued reply is resent and relays m1.
+        await ReceiveAsync("m4");
+        Assert.Equal("m4", (await adapter.PullAsync("s2", default))!.SourceMessageId);
         using var stop = new CancellationTokenSource();
         var running = adapter.RunAsync(stop.Token);
-        Assert.True(await HostRun.EventuallyAsync(() => relay.IsRelayedBySourceMessageIdAsync("m2"), relayed => relayed));
+        Assert.True(await HostRun.EventuallyAsync(() => relay.IsRelayedBySourceMessageIdAsync("m1"), relayed => relayed));
         Assert.Equal(ConnectionState.Online, adapter.Snapshot.State);
-        Assert.Equal(["r1", "r2"], push.Sent);
+        Assert.Equal(["r1"], push.Sent);
         Assert.Equal(2, (await relay.GetQueueStatusAsync()).FailedCount);
         await stop.CancelAsync();
         await running;

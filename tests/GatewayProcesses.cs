@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using WechatGateway.Core;
 using WechatGateway.Ipc;
+using WechatGateway.Storage;
 
 namespace WechatGateway.Tests;
 
@@ -114,10 +115,10 @@ public sealed class HostRun
     /// <summary>
     /// Starts an iLink stand-in on a free port; returns it with its base URL.
     /// </summary>
-    public static async Task<(ChildProcess Process, string BaseUrl)> StartIlinkAsync()
+    public static async Task<(ChildProcess Process, string BaseUrl)> StartIlinkAsync(params string[] arguments)
     {
         var (ilink, line) = await ChildProcess.StartAsync(
-            "WechatGateway.IlinkStub", line => line.StartsWith("listening ", StringComparison.Ordinal), null, "--port", "0");
+            "WechatGateway.IlinkStub", line => line.StartsWith("listening ", StringComparison.Ordinal), null, ["--port", "0", .. arguments]);
         return (ilink, line["listening ".Length..]);
     }
 
@@ -167,19 +168,34 @@ public sealed class HostRun
         }
     }
 
-    public static async Task<GatewayStatus> StatusAsync() =>
-        (await ControlAsync("status.get")).Payload.Deserialize<GatewayStatus>(IpcJson.Options)!;
+    /// <summary>
+    /// The Host's status, from the control pipe or (toolPipe) the tool pipe.
+    /// </summary>
+    public static async Task<GatewayStatus> StatusAsync(bool toolPipe = false)
+    {
+        var response = toolPipe ? await ToolAsync("push.status") : await ControlAsync("status.get");
+        Assert.True(response.Success, response.Error?.Message);
+        return response.Payload.Deserialize<GatewayStatus>(IpcJson.Options)!;
+    }
 
     /// <summary>
-    /// A control call of the iLink stand-in (the WeChat user's side): POSTs the body, or GETs
-    /// without one; returns the answer.
+    /// A control call of the iLink stand-in at baseUrl (the WeChat user's side): POSTs the body, or
+    /// GETs without one; returns the answer, which must be a success.
     /// </summary>
-    public async Task<JsonNode> IlinkAsync(string path, object? body = null)
+    public static async Task<JsonNode> IlinkAsync(string baseUrl, string path, object? body = null)
     {
-        using var http = new HttpClient { BaseAddress = new Uri(IlinkBaseUrl) };
+        using var http = new HttpClient { BaseAddress = new Uri(baseUrl) };
         using var response = body is null ? await http.GetAsync(path) : await http.PostAsJsonAsync(path, body);
-        return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
+        var answer = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, answer);
+        return JsonNode.Parse(answer)!;
     }
+
+    /// <summary>
+    /// Saves a fresh paid account session, which grants the relay.
+    /// </summary>
+    public void Pay() => new ClientEntitlementStore(RootDirectory).Save(
+        new ClientAccountSession("token", "user@example.com", "pro", 30, DateTimeOffset.UtcNow.AddDays(30), DateTimeOffset.UtcNow));
 
     /// <summary>
     /// Binds a bot as the WeChat user userId would (binding.start, scan, confirm); returns once the
@@ -188,9 +204,9 @@ public sealed class HostRun
     public async Task BindAsync(string userId)
     {
         Assert.True((await ControlAsync("binding.start")).Success);
-        await IlinkAsync("control/scan", new { });
-        await IlinkAsync("control/confirm", new { user_id = userId });
-        var status = await EventuallyAsync(StatusAsync, status => status.IsBound && status.ClawBot == ConnectionState.Online);
+        await IlinkAsync(IlinkBaseUrl, "control/scan", new { });
+        await IlinkAsync(IlinkBaseUrl, "control/confirm", new { user_id = userId });
+        var status = await EventuallyAsync(() => StatusAsync(), status => status.IsBound && status.ClawBot == ConnectionState.Online);
         Assert.True(status.IsBound && status.ClawBot == ConnectionState.Online, $"not bound: {status}");
     }
 }

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json;
 using WechatGateway.Core;
 using WechatGateway.Ipc;
@@ -13,37 +12,17 @@ namespace WechatGateway.Tests;
 [Collection("Processes")]
 public sealed class HostClawBotTests
 {
-    private static readonly HttpClient Http = new();
-
-    /// <summary>
-    /// A control call of the iLink stand-in (the WeChat user's side); GET when body is null.
-    /// </summary>
-    internal static async Task<JsonElement> IlinkAsync(string baseUrl, string path, object? body = null)
-    {
-        using var response = body is null ? await Http.GetAsync(baseUrl + path) : await Http.PostAsJsonAsync(baseUrl + path, body);
-        var json = await response.Content.ReadFromJsonAsync<JsonElement>();
-        Assert.True(response.IsSuccessStatusCode, json.ToString());
-        return json;
-    }
-
-    private static async Task<GatewayStatus> StatusAsync(bool toolPipe = false)
-    {
-        var response = toolPipe ? await HostRun.ToolAsync("push.status") : await HostRun.ControlAsync("status.get");
-        Assert.True(response.Success, response.Error?.Message);
-        return response.Payload.Deserialize<GatewayStatus>(IpcJson.Options)!;
-    }
-
     private static async Task<ClawBotBindingView> BindingAsync(string type, object? payload = null) =>
         (await HostRun.ControlAsync(type, payload)).Payload.Deserialize<ClawBotBindingView>(IpcJson.Options)!;
 
-    private static Task<ClawBotBindingView> UntilStageAsync(string sessionId, ClawBotBindingStage stage) =>
-        HostRun.EventuallyAsync(() => BindingAsync("binding.status", new BindingStatusRequest(sessionId)), view => view.Stage == stage);
-
-    private static async Task BindAsync(string ilink, string user)
+    /// <summary>
+    /// Polls the binding until it reaches the stage, and fails if it does not.
+    /// </summary>
+    private static async Task<ClawBotBindingView> UntilStageAsync(string sessionId, ClawBotBindingStage stage)
     {
-        var view = await BindingAsync("binding.start");
-        await IlinkAsync(ilink, "control/confirm", new { user_id = user });
-        Assert.Equal(ClawBotBindingStage.Connected, (await UntilStageAsync(view.SessionId, ClawBotBindingStage.Connected)).Stage);
+        var view = await HostRun.EventuallyAsync(() => BindingAsync("binding.status", new BindingStatusRequest(sessionId)), view => view.Stage == stage);
+        Assert.Equal(stage, view.Stage);
+        return view;
     }
 
     private static async Task<object?> ScalarAsync(HostRun run, string sql)
@@ -70,7 +49,7 @@ public sealed class HostClawBotTests
         Assert.Equal(2, second.ExitCode);
         Assert.Contains("already running", second.Output);
 
-        foreach (var status in new[] { await StatusAsync(), await StatusAsync(toolPipe: true) })
+        foreach (var status in new[] { await HostRun.StatusAsync(), await HostRun.StatusAsync(toolPipe: true) })
         {
             Assert.Equal(ConnectionState.Online, status.Host);
             Assert.False(status.IsBound);
@@ -81,32 +60,31 @@ public sealed class HostClawBotTests
         var view = await BindingAsync("binding.start");
         Assert.Equal(ClawBotBindingStage.WaitingForScan, view.Stage);
         Assert.StartsWith(url, view.QrContent);
-        await IlinkAsync(url, "control/scan", new { });
+        await HostRun.IlinkAsync(url, "control/scan", new { });
         await UntilStageAsync(view.SessionId, ClawBotBindingStage.Scanned);
-        await IlinkAsync(url, "control/confirm", new { user_id = "alice" });
+        await HostRun.IlinkAsync(url, "control/confirm", new { user_id = "alice" });
         Assert.True((await UntilStageAsync(view.SessionId, ClawBotBindingStage.Connected)).IsTerminal);
-        Assert.True((await StatusAsync()).IsBound);
+        Assert.True((await HostRun.StatusAsync()).IsBound);
 
         // A new binding: its QR code expires and is replaced, then WeChat asks for a code.
         view = await BindingAsync("binding.start");
-        await IlinkAsync(url, "control/expire_qr", new { });
+        await HostRun.IlinkAsync(url, "control/expire_qr", new { });
         var refreshed = await HostRun.EventuallyAsync(
             () => BindingAsync("binding.status", new BindingStatusRequest(view.SessionId)),
             current => current.Stage == ClawBotBindingStage.WaitingForScan && current.QrContent != view.QrContent);
         Assert.NotEqual(view.QrContent, refreshed.QrContent);
-        await IlinkAsync(url, "control/require_code", new { code = "4711" });
-        await IlinkAsync(url, "control/confirm", new { user_id = "bob" });
+        await HostRun.IlinkAsync(url, "control/require_code", new { code = "4711" });
+        await HostRun.IlinkAsync(url, "control/confirm", new { user_id = "bob" });
         await UntilStageAsync(view.SessionId, ClawBotBindingStage.NeedsVerificationCode);
         var wrong = await BindingAsync("binding.verify", new BindingVerificationRequest(view.SessionId, "1234"));
         Assert.Equal(ClawBotBindingStage.Scanned, wrong.Stage);
         await UntilStageAsync(view.SessionId, ClawBotBindingStage.NeedsVerificationCode);
         await BindingAsync("binding.verify", new BindingVerificationRequest(view.SessionId, "4711"));
         await UntilStageAsync(view.SessionId, ClawBotBindingStage.Connected);
-        var bots = (await IlinkAsync(url, "control/state")).GetProperty("bots").EnumerateArray().ToList();
-        Assert.Equal(["alice", "bob"], bots.Select(bot => bot.GetProperty("user_id").GetString()));
-        var polling = await HostRun.EventuallyAsync(() => IlinkAsync(url, "control/state"),
-            state => state.GetProperty("bots")[1].GetProperty("polling").GetBoolean());
-        Assert.Equal([false, true], polling.GetProperty("bots").EnumerateArray().Select(bot => bot.GetProperty("polling").GetBoolean()));
+        var bots = (await HostRun.IlinkAsync(url, "control/state"))["bots"]!.AsArray();
+        Assert.Equal(["alice", "bob"], bots.Select(bot => (string?)bot!["user_id"]));
+        var polling = await HostRun.EventuallyAsync(() => HostRun.IlinkAsync(url, "control/state"), state => (bool)state["bots"]![1]!["polling"]!);
+        Assert.Equal([false, true], polling["bots"]!.AsArray().Select(bot => (bool)bot!["polling"]!));
     }
 
     [Fact]
@@ -116,19 +94,17 @@ public sealed class HostClawBotTests
         await using var _ = ilink;
         var run = new HostRun(url);
         await using var host = await run.StartAsync();
-        await BindAsync(url, "dave");
+        await run.BindAsync("dave");
 
-        await IlinkAsync(url, "control/inbound", new { user_id = "dave", text = "unpaid hello" });
-        var status = await HostRun.EventuallyAsync(() => StatusAsync(), current => current.OutboundAvailable);
+        await HostRun.IlinkAsync(url, "control/inbound", new { user_id = "dave", text = "unpaid hello" });
+        var status = await HostRun.EventuallyAsync(() => HostRun.StatusAsync(), current => current.OutboundAvailable);
         Assert.Equal(ConnectionState.Online, status.ClawBot);
         Assert.True(status.OutboundAvailable);
         Assert.Equal(0L, await ScalarAsync(run, "SELECT COUNT(*) FROM inbox_messages"));
 
-        var now = DateTimeOffset.UtcNow;
-        new ClientEntitlementStore(run.RootDirectory).Save(
-            new ClientAccountSession("token", "dave@example.com", "pro", 30, ExpiresAt: now.AddDays(30), RefreshedAt: now));
-        var paid = await IlinkAsync(url, "control/inbound", new { user_id = "dave", text = "paid hello" });
-        Assert.Equal(paid.GetProperty("message_id").GetString(), await HostRun.EventuallyAsync(
+        run.Pay();
+        var paid = await HostRun.IlinkAsync(url, "control/inbound", new { user_id = "dave", text = "paid hello" });
+        Assert.Equal((string?)paid["message_id"], await HostRun.EventuallyAsync(
             () => ScalarAsync(run, "SELECT source_message_id FROM inbox_messages"), id => id is not null));
 
         var longText = string.Join(' ', Enumerable.Repeat("word", 900));
@@ -138,22 +114,20 @@ public sealed class HostClawBotTests
         Assert.Equal("REQUEST_ID_CONFLICT", await PushAsync("other text", "push-1"));
         Assert.Equal("INVALID_REQUEST", await PushAsync("   ", "push-3"));
 
-        var mcpOutput = new StringWriter();
-        await ZalvazoMcpServer.RunAsync(
-            new StringReader("""{"id":1,"method":"tools/call","params":{"name":"push_to_zalvazo","arguments":{"text":"via mcp"}}}"""), mcpOutput);
-        Assert.False(JsonDocument.Parse(mcpOutput.ToString()).RootElement.GetProperty("result").GetProperty("isError").GetBoolean());
+        Assert.False(IpcAndMcpTests.IsError((await IpcAndMcpTests.RunMcpAsync(
+            """{"id":1,"method":"tools/call","params":{"name":"push_to_zalvazo","arguments":{"text":"via mcp"}}}"""))[0]));
         var send = await ChildProcess.RunAsync("WechatGateway.Mcp", null, "--send", "via --send");
         Assert.True(send.ExitCode == 0, send.Output);
 
-        var sent = (await IlinkAsync(url, "control/sent")).GetProperty("messages").EnumerateArray().ToList();
-        Assert.All(sent, message => Assert.Equal("dave", message.GetProperty("to_user_id").GetString()));
-        Assert.All(sent, message => Assert.StartsWith("ctx-", message.GetProperty("context_token").GetString()));
-        var texts = sent.Select(message => message.GetProperty("text").GetString()!).ToList();
+        var sent = (await HostRun.IlinkAsync(url, "control/sent"))["messages"]!.AsArray();
+        Assert.All(sent, message => Assert.Equal("dave", (string?)message!["to_user_id"]));
+        Assert.All(sent, message => Assert.StartsWith("ctx-", (string?)message!["context_token"]));
+        var texts = sent.Select(message => (string)message!["text"]!).ToList();
         Assert.Equal(["first push", "【1/3】", "【2/3】", "【3/3】", "via mcp", "via --send"], texts.Select(text => text.Split('\n')[0]));
         Assert.Equal(longText, string.Concat(texts[1..4].Select(text => text[6..])));
 
-        await IlinkAsync(url, "control/expire_session", new { });
-        status = await HostRun.EventuallyAsync(() => StatusAsync(), current => current.ClawBot == ConnectionState.NeedsAttention);
+        await HostRun.IlinkAsync(url, "control/expire_session", new { });
+        status = await HostRun.EventuallyAsync(() => HostRun.StatusAsync(), current => current.ClawBot == ConnectionState.NeedsAttention);
         Assert.Equal("clawbot_session_expired", status.ClawBotInfo!.ReasonCode);
         Assert.Equal("CLAWBOT_SESSION_EXPIRED", await PushAsync("after expiry", "push-4"));
     }
@@ -165,21 +139,21 @@ public sealed class HostClawBotTests
         await using var _ = ilink;
         var run = new HostRun(url);
         var host = await run.StartAsync();
-        await BindAsync(url, "carol");
+        await run.BindAsync("carol");
         Assert.True((await HostRun.ControlAsync("settings.apply")).Success);
         Assert.Equal(0, await host.WaitForExitAsync(TimeSpan.FromSeconds(30)));
         await host.DisposeAsync();
         Assert.Equal("clean_exit", await ScalarAsync(run, "SELECT shutdown_kind FROM gateway_runs ORDER BY started_at DESC LIMIT 1"));
 
         host = await run.StartAsync();
-        var status = await StatusAsync();
+        var status = await HostRun.StatusAsync();
         Assert.True(status.IsBound);
         Assert.Equal("host_online", status.HostInfo!.ReasonCode);
         host.Process.Kill();
         await host.DisposeAsync();
 
         host = await run.StartAsync();
-        status = await HostRun.EventuallyAsync(() => StatusAsync(), current => current.ClawBot == ConnectionState.Online);
+        status = await HostRun.EventuallyAsync(() => HostRun.StatusAsync(), current => current.ClawBot == ConnectionState.Online);
         Assert.Equal("host_recovered_after_unexpected_exit", status.HostInfo!.ReasonCode);
         Assert.True(status.IsBound);
         await HostRun.ControlAsync("settings.apply");

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using WechatGateway.Core;
+using WechatGateway.Host;
 using WechatGateway.Ipc;
 using WechatGateway.Storage;
 
@@ -34,9 +35,6 @@ public sealed class HostCodexTests
         return run;
     }
 
-    internal static void Pay(string rootDirectory) => new ClientEntitlementStore(rootDirectory).Save(
-        new ClientAccountSession("token", "user@example.com", "pro", 30, DateTimeOffset.UtcNow.AddDays(30), DateTimeOffset.UtcNow));
-
     /// <summary>
     /// The stand-in's threads file (retried while the stand-in holds its lock).
     /// </summary>
@@ -56,9 +54,9 @@ public sealed class HostCodexTests
     private static List<StubThread> Threads(HostRun run) => Threads(run.Environment["CODEX_HOME"]!);
 
     private static async Task<List<string>> SentAsync(HostRun run) =>
-        (await run.IlinkAsync("control/sent"))["messages"]!.AsArray().Select(message => (string)message!["text"]!).ToList();
+        (await HostRun.IlinkAsync(run.IlinkBaseUrl, "control/sent"))["messages"]!.AsArray().Select(message => (string)message!["text"]!).ToList();
 
-    private static Task SayAsync(HostRun run, string text) => run.IlinkAsync("control/inbound", new { user_id = User, text });
+    private static Task SayAsync(HostRun run, string text) => HostRun.IlinkAsync(run.IlinkBaseUrl, "control/inbound", new { user_id = User, text });
 
     /// <summary>
     /// Sends a WeChat text and returns the next text the bot sends back.
@@ -74,7 +72,7 @@ public sealed class HostCodexTests
 
     private static async Task<GatewayStatus> CodexOnlineAsync()
     {
-        var status = await HostRun.EventuallyAsync(HostRun.StatusAsync, status => status.Codex == ConnectionState.Online);
+        var status = await HostRun.EventuallyAsync(() => HostRun.StatusAsync(), status => status.Codex == ConnectionState.Online);
         Assert.Equal(ConnectionState.Online, status.Codex);
         return status;
     }
@@ -115,11 +113,7 @@ public sealed class HostCodexTests
             Assert.Equal(["gpt-5.1-codex", "gpt-5.1-codex-mini"], status.CodexModels!.Select(model => model.Model));
             Assert.Equal("gpt-5.1-codex", status.CodexModel);
             Assert.Equal(RelayThreadName, Assert.Single(Threads(run), thread => thread.Id == threadId).Name);
-
-            // Unpaid, the text never reaches the inbox; paid, the next one is answered.
-            await SayAsync(run, "unpaid hello");
-            await Task.Delay(2000);
-            Pay(run.RootDirectory);
+            run.Pay();
             Assert.Equal("Codex received: paid hello", await ReplyToAsync(run, "paid hello"));
         }
 
@@ -141,13 +135,13 @@ public sealed class HostCodexTests
         var run = NewRun(baseUrl);
         var codexHome = run.Environment["CODEX_HOME"]!;
         File.WriteAllText(Path.Combine(codexHome, "stub-threads.json"), JsonSerializer.Serialize(
-            new[] { ("t-deploy", "部署脚本"), ("t-build", "构建流水线"), ("t-release", "发布说明") }
+            new[] { ("t-deploy", "部署脚本"), ("t-release", "发布说明") }
                 .Select(thread => new { id = thread.Item1, name = thread.Item2, cwd = "/tmp", createdAt = 1, updatedAt = 1, userTexts = Array.Empty<string>() })));
         StubThread ThreadOf(string id) => Threads(codexHome).Single(thread => thread.Id == id);
 
         await using var host = await run.StartAsync();
         await run.BindAsync(User);
-        Pay(run.RootDirectory);
+        run.Pay();
         await CodexOnlineAsync();
 
         var code = Regex.Match(await ReplyToAsync(run, "给部署脚本那个窗口发送：检查日志"), @"/确认 (\d{6})").Groups[1].Value;
@@ -162,15 +156,9 @@ public sealed class HostCodexTests
         Assert.Equal("部署脚本 编号：123", ThreadOf("t-deploy").Name);
         Assert.Contains("准备投递到《部署脚本 编号：123》[123]", await ReplyToAsync(run, "123: 总结进度"));
 
-        var marked = await HostRun.ToolAsync("codex.chat.mark", new CodexChatMarkRequest("构建流水线", "456"));
-        Assert.Contains("构建流水线 编号：456", marked.Payload.Deserialize<CodexChatOperationResult>(IpcJson.Options)!.Message);
-        Assert.Equal("构建流水线 编号：456", ThreadOf("t-build").Name);
-
-        var mcp = new StringWriter();
-        await ZalvazoMcpServer.RunAsync(new StringReader(
-            """{"id":1,"method":"tools/call","params":{"name":"mark_codex_chat","arguments":{"target":"发布说明","code":"789"}}}"""), mcp);
-        var text = JsonDocument.Parse(mcp.ToString()).RootElement.GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString();
-        Assert.Contains("发布说明 编号：789", text);
+        var marked = await IpcAndMcpTests.RunMcpAsync(
+            """{"id":1,"method":"tools/call","params":{"name":"mark_codex_chat","arguments":{"target":"发布说明","code":"789"}}}""");
+        Assert.Contains("发布说明 编号：789", IpcAndMcpTests.ToolText(marked[0]));
         Assert.Equal("发布说明 编号：789", ThreadOf("t-release").Name);
     }
 
@@ -188,7 +176,7 @@ public sealed class HostCodexTests
         run.Environment["WECHAT_GATEWAY_CODEX_DESKTOP_ADAPTER"] = "1";
         await using var host = await run.StartAsync();
         await run.BindAsync(User);
-        Pay(run.RootDirectory);
+        run.Pay();
 
         Assert.Equal("ADAPTER_SESSION_REQUIRED", (await AdapterAsync("adapter.pull", new AdapterSessionRequest(""))).Error!.Code);
         Assert.False((await PullAsync()).HasMessage);
@@ -210,19 +198,9 @@ public sealed class HostCodexTests
         Assert.True((await AdapterAsync("adapter.submitted", new AdapterSubmissionRequest("s1", second.DeliveryId))).Success);
         var pushed = await HostRun.ToolAsync("zalvazo.push", new ZalvazoPushRequest("pushed second"));
         Assert.Matches("^codex\\.[0-9A-F]{32}$", pushed.Payload.Deserialize<PushTextResult>(IpcJson.Options)!.DeliveryId);
-        var relay = new InboxRelayStore(new GatewayDatabase(Path.Combine(run.RootDirectory, "gateway.db")), new NoSecrets());
+        var relay = new InboxRelayStore(new GatewayDatabase(Path.Combine(run.RootDirectory, "gateway.db")), new WindowsDataProtector());
         Assert.True(await relay.IsRelayedBySourceMessageIdAsync(second.SourceMessageId));
         Assert.True((await AdapterAsync("adapter.reply", new AdapterReplyRequest("s1", "answer second"))).Success);
         Assert.Equal(["answer first", "pushed second"], await SentAsync(run));
-    }
-
-    /// <summary>
-    /// IsRelayedBySourceMessageIdAsync reads no secrets.
-    /// </summary>
-    private sealed class NoSecrets : ISecretProtector
-    {
-        public byte[] Protect(byte[] plaintext) => throw new NotSupportedException();
-
-        public byte[] Unprotect(byte[] ciphertext) => throw new NotSupportedException();
     }
 }

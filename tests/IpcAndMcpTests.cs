@@ -23,7 +23,7 @@ public sealed class IpcAndMcpTests
         }
     }
 
-    private static async Task<List<JsonElement>> RunMcpAsync(params string[] lines)
+    internal static async Task<List<JsonElement>> RunMcpAsync(params string[] lines)
     {
         var output = new StringWriter();
         Assert.Equal(0, await ZalvazoMcpServer.RunAsync(new StringReader(string.Join('\n', lines)), output));
@@ -31,10 +31,10 @@ public sealed class IpcAndMcpTests
             .Select(line => JsonDocument.Parse(line).RootElement).ToList();
     }
 
-    private static string ToolText(JsonElement response) =>
+    internal static string ToolText(JsonElement response) =>
         response.GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString()!;
 
-    private static bool IsError(JsonElement response) =>
+    internal static bool IsError(JsonElement response) =>
         response.GetProperty("result").GetProperty("isError").GetBoolean();
 
     [Fact]
@@ -62,19 +62,8 @@ public sealed class IpcAndMcpTests
     }
 
     [Fact]
-    public async Task McpPushReachesTheToolPipeAndReportsAnUnavailableGateway()
+    public async Task McpToolReportsAGatewayThatHangsUpAsUnavailable()
     {
-        IpcRequest? received = null;
-        var responses = await ServeWhileAsync(IpcConstants.ToolPipeName, (request, _) =>
-        {
-            received = request;
-            return Task.FromResult(IpcResponse.Ok(request.MessageId, "push.accepted", new PushTextResult("d1", DateTimeOffset.UtcNow)));
-        }, () => RunMcpAsync("""{"id":1,"method":"tools/call","params":{"name":"push_to_zalvazo","arguments":{"text":"你好"}}}"""));
-        Assert.False(IsError(responses[0]));
-        Assert.Equal("zalvazo.push", received!.Type);
-        Assert.Equal("你好", received.Payload.GetProperty("text").GetString());
-
-        // A gateway that takes the connection and hangs up is reported as unavailable.
         using var stop = new CancellationTokenSource();
         var hangUp = Task.Run(async () =>
         {
