@@ -58,7 +58,7 @@ public sealed class CodexRulesTests
         {
             Path = Directory.CreateTempSubdirectory("wechatgateway-codex-").FullName;
             File.WriteAllText(System.IO.Path.Combine(Path, "stub-threads.json"), JsonSerializer.Serialize(threads.Select(
-                (thread, index) => new { id = thread.Id, name = thread.Name, cwd = "/tmp", createdAt = index, updatedAt = index, userTexts = Array.Empty<string>() })));
+                (thread, index) => new { id = thread.Id, name = thread.Name, cwd = "/tmp", updatedAt = index, userTexts = Array.Empty<string>() })));
             Set("CODEX_HOME", Path);
             Set("WECHAT_GATEWAY_CODEX_PATH", ChildProcess.PathOf("codex"));
         }

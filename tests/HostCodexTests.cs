@@ -136,7 +136,7 @@ public sealed class HostCodexTests
         var codexHome = run.Environment["CODEX_HOME"]!;
         File.WriteAllText(Path.Combine(codexHome, "stub-threads.json"), JsonSerializer.Serialize(
             new[] { ("t-deploy", "部署脚本"), ("t-release", "发布说明") }
-                .Select(thread => new { id = thread.Item1, name = thread.Item2, cwd = "/tmp", createdAt = 1, updatedAt = 1, userTexts = Array.Empty<string>() })));
+                .Select(thread => new { id = thread.Item1, name = thread.Item2, cwd = "/tmp", updatedAt = 1, userTexts = Array.Empty<string>() })));
         StubThread ThreadOf(string id) => Threads(codexHome).Single(thread => thread.Id == id);
 
         await using var host = await run.StartAsync();

@@ -34,7 +34,7 @@ internal sealed class IlinkServer(string baseUrl, TimeSpan longPoll)
         public readonly HashSet<string> ClientIds = [];
     }
 
-    private sealed record Sent(string To, string ClientId, string Text, string Context);
+    private sealed record Sent(string To, string Text, string Context);
 
     private static readonly HashSet<string> Terminal = ["confirmed", "binded_redirect", "expired", "verify_code_blocked"];
 
@@ -286,7 +286,7 @@ internal sealed class IlinkServer(string baseUrl, TimeSpan longPoll)
             }
 
             bot.ClientIds.Add(clientId);
-            _sent.Add(new Sent(to, clientId, text, context));
+            _sent.Add(new Sent(to, text, context));
             Changed();
         }
 
@@ -297,8 +297,7 @@ internal sealed class IlinkServer(string baseUrl, TimeSpan longPoll)
     {
         lock (_gate)
         {
-            var code = Str(body["qrcode"]);
-            var qr = code is null ? _qrs.LastOrDefault() : _qrs.Find(q => q.Code == code);
+            var qr = _qrs.LastOrDefault();
             if (qr is null)
             {
                 return Fail(404, "no such QR session");
@@ -418,7 +417,7 @@ internal sealed class IlinkServer(string baseUrl, TimeSpan longPoll)
             };
             bot.Inbox.Add((++bot.Seq, msg));
             Changed();
-            return (200, new JsonObject { ["message_id"] = messageId.ToString(CultureInfo.InvariantCulture), ["context_token"] = context });
+            return (200, new JsonObject { ["message_id"] = messageId.ToString(CultureInfo.InvariantCulture) });
         }
     }
 
@@ -428,7 +427,7 @@ internal sealed class IlinkServer(string baseUrl, TimeSpan longPoll)
         {
             return new JsonArray(_sent.Select(s => (JsonNode)new JsonObject
             {
-                ["to_user_id"] = s.To, ["client_id"] = s.ClientId, ["text"] = s.Text, ["context_token"] = s.Context,
+                ["to_user_id"] = s.To, ["text"] = s.Text, ["context_token"] = s.Context,
             }).ToArray());
         }
     }
