@@ -166,15 +166,25 @@ public sealed class CodexRulesTests
         Assert.Equal(("failed", false), (failed.State, failed.Accepted));
         Assert.Equal("completed", (await AnswerNextAsync("r3")).State);
 
-        // A claim left open across a restart fails; the queued reply is resent and relays m1.
+        // A stored body that no longer decrypts fails its delivery and leaves the session free.
         await ReceiveAsync("m4");
-        Assert.Equal("m4", (await adapter.PullAsync("s2", default))!.SourceMessageId);
+        await using (var connection = await database.OpenConnectionAsync())
+        await using (var command = connection.CreateCommand())
+        {
+            command.CommandText = "UPDATE inbox_messages SET encrypted_body = x'00' WHERE source_message_id = 'm4'";
+            await command.ExecuteNonQueryAsync();
+        }
+        Assert.Null(await adapter.PullAsync("s1", default));
+
+        // A claim left open across a restart fails; the queued reply is resent and relays m1.
+        await ReceiveAsync("m5");
+        Assert.Equal("m5", (await adapter.PullAsync("s1", default))!.SourceMessageId);
         using var stop = new CancellationTokenSource();
         var running = adapter.RunAsync(stop.Token);
         Assert.True(await HostRun.EventuallyAsync(() => relay.IsRelayedBySourceMessageIdAsync("m1"), relayed => relayed));
         Assert.Equal(ConnectionState.Online, adapter.Snapshot.State);
         Assert.Equal(["r1"], push.Sent);
-        Assert.Equal(2, (await relay.GetQueueStatusAsync()).FailedCount);
+        Assert.Equal(3, (await relay.GetQueueStatusAsync()).FailedCount);
         await stop.CancelAsync();
         await running;
         Assert.Equal(ConnectionState.Stopped, adapter.Snapshot.State);

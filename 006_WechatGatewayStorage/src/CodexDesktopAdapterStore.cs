@@ -339,8 +339,8 @@ public sealed class CodexDesktopAdapterStore(
     }
 
     /// <summary>
-    /// Applies only to a delivery in 'completing'. The inbox update locates its message through the
-    /// delivery's new state, so it follows the delivery update.
+    /// Applies only to a delivery in 'completing', or in 'claimed' when it fails. The inbox update
+    /// locates its message through the delivery's new state, so it follows the delivery update.
     /// </summary>
     private async Task<bool> FinishAsync(
         string deliveryId,
@@ -361,7 +361,7 @@ public sealed class CodexDesktopAdapterStore(
                 completed_at = $now,
                 last_error = $errorCode
             WHERE id = $deliveryId
-              AND state = 'completing';
+              AND (state = 'completing' OR (state = 'claimed' AND $deliveryState = 'failed'));
 
             UPDATE inbox_messages
             SET relay_state = $inboxState,

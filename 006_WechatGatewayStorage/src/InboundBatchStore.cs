@@ -205,7 +205,7 @@ public sealed class InboundBatchStore
         command.Parameters.AddWithValue("$botAccountId", botAccountId);
         command.Parameters.AddWithValue("$cursor", cursor);
         command.Parameters.AddWithValue("$lastPollAt", now.ToString("O"));
-        command.Parameters.AddWithValue("$lastMessageAt", now.ToString("O"));
+        command.Parameters.AddWithValue("$lastMessageAt", receivedMessage ? now.ToString("O") : DBNull.Value);
         command.Parameters.AddWithValue("$receivedMessage", receivedMessage ? 1 : 0);
         command.Parameters.AddWithValue("$updatedAt", now.ToString("O"));
         await command.ExecuteNonQueryAsync(cancellationToken);

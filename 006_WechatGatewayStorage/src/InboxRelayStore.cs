@@ -75,7 +75,13 @@ public sealed class InboxRelayStore
                   FROM outbox_messages
                   WHERE source_type = 'codex'
                     AND source_reference = inbox_messages.source_message_id
-                    AND delivery_state IN ('sending', 'unknown', 'abandoned'));
+                    AND delivery_state IN ('sending', 'unknown', 'abandoned'))
+              AND NOT EXISTS(
+                  SELECT 1
+                  FROM outbox_messages
+                  WHERE source_type = 'codex'
+                    AND source_reference = inbox_messages.source_message_id
+                    AND delivery_state IN ('pending', 'failed'));
 
             UPDATE inbox_messages
             SET relay_state = 'awaiting_reply',
