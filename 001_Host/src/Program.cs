@@ -529,7 +529,7 @@ internal class Program
                         "clean_exit",
                         completeTimeout.Token);
                 }
-                catch (Exception exception) when (exception is not OperationCanceledException)
+                catch (Exception exception)
                 {
                     diagnosticLog.WriteError("GatewayHost", "run.complete", exception);
                 }

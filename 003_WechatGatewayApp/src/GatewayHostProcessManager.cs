@@ -46,9 +46,9 @@ internal static class GatewayHostProcessManager
                 // `--parent-pid`はHost単独実行でも親プロセス監視が安全に無効化できるための明示的な起動契約。
                 startInfo.ArgumentList.Add("--parent-pid");
                 startInfo.ArgumentList.Add(Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
-                // The returned Process is not kept; readiness is judged only by the pipe
+                // The returned Process is released at once; readiness is judged only by the pipe
                 // answering, not by the process object.
-                Process.Start(startInfo);
+                Process.Start(startInfo)?.Dispose();
             }
             catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception)
             {
