@@ -89,10 +89,8 @@ public sealed class ClawBotRulesTests
         Assert.True((await push.SendCodexReplyAsync("c1", "source-9", "reply", default)).Accepted);
         Assert.Equal([("r1-0", "text", "ctx-1"), ("c1-0", "reply", "ctx-1")], ilink.Sent);
 
-        await using var connection = await database.OpenConnectionAsync();
-        await using var command = connection.CreateCommand();
-        command.CommandText = "SELECT group_concat(id || ':' || source_type || ':' || ifnull(source_reference, '') || ':' || delivery_state, ' ') FROM (SELECT * FROM outbox_messages ORDER BY id)";
-        Assert.Equal("c1:codex:source-9:sent r1:push::sent r2:push::unknown", await command.ExecuteScalarAsync());
+        Assert.Equal("c1:codex:source-9:sent r1:push::sent r2:push::unknown", await StorageTests.ScalarAsync(
+            database, "SELECT group_concat(id || ':' || source_type || ':' || ifnull(source_reference, '') || ':' || delivery_state, ' ') FROM (SELECT * FROM outbox_messages ORDER BY id)"));
     }
 
     [Fact]

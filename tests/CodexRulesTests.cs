@@ -168,12 +168,7 @@ public sealed class CodexRulesTests
 
         // A stored body that no longer decrypts fails its delivery and leaves the session free.
         await ReceiveAsync("m4");
-        await using (var connection = await database.OpenConnectionAsync())
-        await using (var command = connection.CreateCommand())
-        {
-            command.CommandText = "UPDATE inbox_messages SET encrypted_body = x'00' WHERE source_message_id = 'm4'";
-            await command.ExecuteNonQueryAsync();
-        }
+        await StorageTests.ScalarAsync(database, "UPDATE inbox_messages SET encrypted_body = x'00' WHERE source_message_id = 'm4'");
         Assert.Null(await adapter.PullAsync("s1", default));
 
         // A claim left open across a restart fails; the queued reply is resent and relays m1.

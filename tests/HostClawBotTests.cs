@@ -25,13 +25,8 @@ public sealed class HostClawBotTests
         return view;
     }
 
-    private static async Task<object?> ScalarAsync(HostRun run, string sql)
-    {
-        await using var connection = await new GatewayDatabase(Path.Combine(run.RootDirectory, "gateway.db")).OpenConnectionAsync();
-        await using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        return await command.ExecuteScalarAsync();
-    }
+    private static Task<object?> ScalarAsync(HostRun run, string sql) =>
+        StorageTests.ScalarAsync(new GatewayDatabase(Path.Combine(run.RootDirectory, "gateway.db")), sql);
 
     private static async Task<string?> PushAsync(string text, string messageId) =>
         (await HostRun.ToolAsync("push.send", new PushTextRequest(text), messageId)).Error?.Code;

@@ -20,6 +20,14 @@ public sealed class StorageTests
         return database;
     }
 
+    internal static async Task<object?> ScalarAsync(GatewayDatabase database, string sql)
+    {
+        await using var connection = await database.OpenConnectionAsync();
+        await using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        return await command.ExecuteScalarAsync();
+    }
+
     private static ClawBotInboundMessage Inbound(string id, string text, string sender = "user-1") =>
         new(id, sender, text, "ctx-" + id, DateTimeOffset.UtcNow);
 
