@@ -28,8 +28,11 @@ public sealed class StorageTests
         return await command.ExecuteScalarAsync();
     }
 
+    private static long tick;
+
+    // The queue orders by received_at, so messages built back to back get strictly later times.
     private static ClawBotInboundMessage Inbound(string id, string text, string sender = "user-1") =>
-        new(id, sender, text, "ctx-" + id, DateTimeOffset.UtcNow);
+        new(id, sender, text, "ctx-" + id, DateTimeOffset.UtcNow.AddTicks(Interlocked.Increment(ref tick)));
 
     [Fact]
     public async Task CredentialsContextsAndInboundBatchesMoveTogether()
