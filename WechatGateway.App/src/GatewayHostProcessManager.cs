@@ -113,7 +113,7 @@ internal static class GatewayHostProcessManager
     {
         try
         {
-            var response = await new NamedPipeJsonClient("WechatGateway.Control.v1")
+            var response = await new NamedPipeJsonClient(IpcConstants.ControlPipeName)
                 .SendAsync("status.get", new { }, TimeSpan.FromMilliseconds(500));
             return response.Success;
         }

@@ -274,7 +274,7 @@ internal class Program
                     codex.AvailableModels);
             }
 
-            var controlServer = new NamedPipeJsonServer("WechatGateway.Control.v1", async (request, cancellationToken) =>
+            var controlServer = new NamedPipeJsonServer(IpcConstants.ControlPipeName, async (request, cancellationToken) =>
             {
                 switch (request.Type)
                 {
@@ -320,7 +320,7 @@ internal class Program
                 }
             });
 
-            var toolServer = new NamedPipeJsonServer("WechatGateway.Tool.v1", async (request, cancellationToken) =>
+            var toolServer = new NamedPipeJsonServer(IpcConstants.ToolPipeName, async (request, cancellationToken) =>
             {
                 if (request.Type == "codex.chat.mark")
                 {
@@ -422,7 +422,7 @@ internal class Program
 
             NamedPipeJsonServer? desktopAdapterServer = desktopAdapterService is null
                 ? null
-                : new NamedPipeJsonServer("WechatGateway.CodexAdapter.v1", async (request, cancellationToken) =>
+                : new NamedPipeJsonServer(IpcConstants.CodexAdapterPipeName, async (request, cancellationToken) =>
             {
                 if (desktopAdapterService is null)
                 {

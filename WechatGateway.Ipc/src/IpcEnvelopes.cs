@@ -41,7 +41,7 @@ public sealed record IpcResponse(
     /// </summary>
     public static IpcResponse Ok(string requestId, string type, object? payload = null)
         => new(
-            1,
+            IpcConstants.ProtocolVersion,
             Guid.NewGuid().ToString("N"),
             requestId,
             type,
@@ -54,7 +54,7 @@ public sealed record IpcResponse(
     /// </summary>
     public static IpcResponse Fail(string requestId, string code, string message)
         => new(
-            1,
+            IpcConstants.ProtocolVersion,
             Guid.NewGuid().ToString("N"),
             requestId,
             "error",

@@ -15,9 +15,9 @@ public static class LengthPrefixedJsonProtocol
         var payload = JsonSerializer.SerializeToUtf8Bytes(message, IpcJson.Options);
         // The writer enforces the same cap the reader checks, so an oversized message fails here
         // instead of at the peer.
-        if (payload.Length > 1048576)
+        if (payload.Length > IpcConstants.MaximumFrameBytes)
         {
-            throw new InvalidDataException($"IPC frame is {payload.Length} bytes; maximum is 1048576.");
+            throw new InvalidDataException($"IPC frame is {payload.Length} bytes; maximum is {IpcConstants.MaximumFrameBytes}.");
         }
 
         var length = new byte[4];
@@ -34,7 +34,7 @@ public static class LengthPrefixedJsonProtocol
         var frameLength = BinaryPrimitives.ReadInt32LittleEndian(length);
         // A zero, negative or oversized length is rejected before allocating, so a corrupt prefix
         // cannot force a huge buffer.
-        if (frameLength <= 0 || frameLength > 1048576)
+        if (frameLength <= 0 || frameLength > IpcConstants.MaximumFrameBytes)
         {
             throw new InvalidDataException($"Invalid IPC frame length: {frameLength}.");
         }

@@ -32,7 +32,7 @@ public sealed class NamedPipeJsonClient
             PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
         await pipe.ConnectAsync(timeoutSource.Token);
         var request = new IpcRequest(
-            1,
+            IpcConstants.ProtocolVersion,
             messageId ?? Guid.NewGuid().ToString("N"),
             messageType,
             DateTimeOffset.UtcNow,

@@ -25,7 +25,7 @@ internal class Program
 
             // Unlike the tool server, this path does not catch pipe or timeout exceptions, so they
             // end the process.
-            var response = await new NamedPipeJsonClient("WechatGateway.Tool.v1").SendAsync(
+            var response = await new NamedPipeJsonClient(IpcConstants.ToolPipeName).SendAsync(
                 "zalvazo.push",
                 new ZalvazoPushRequest(text),
                 timeout: TimeSpan.FromSeconds(60));

@@ -199,7 +199,7 @@ internal static class ZalvazoMcpServer
         // says the outcome is unknown rather than that it failed.
         try
         {
-        var response = await new NamedPipeJsonClient("WechatGateway.Tool.v1").SendAsync(
+        var response = await new NamedPipeJsonClient(IpcConstants.ToolPipeName).SendAsync(
             "zalvazo.push",
             new ZalvazoPushRequest(textElement.GetString()!),
             TimeSpan.FromSeconds(60));
@@ -236,7 +236,7 @@ internal static class ZalvazoMcpServer
 
         try
         {
-            var response = await new NamedPipeJsonClient("WechatGateway.Tool.v1").SendAsync(
+            var response = await new NamedPipeJsonClient(IpcConstants.ToolPipeName).SendAsync(
                 "codex.chat.mark",
                 new CodexChatMarkRequest(targetElement.GetString()!.Trim(), code),
                 TimeSpan.FromSeconds(30));
