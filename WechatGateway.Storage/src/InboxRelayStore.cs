@@ -204,22 +204,22 @@ public sealed class InboxRelayStore
         {
             // The plaintext buffer is wiped once it has been copied into the string, whether or
             // not building the message throws.
-            var protectedBody = protector.Unprotect(body);
+            var plaintext = protector.Unprotect(body);
             try
             {
                 return new InboxRelayMessage(
                     rowId,
                     sourceMessageId,
                     senderHash,
-                    Encoding.UTF8.GetString(protectedBody),
+                    Encoding.UTF8.GetString(plaintext),
                     receivedAt);
             }
             finally
             {
-                CryptographicOperations.ZeroMemory(protectedBody);
+                CryptographicOperations.ZeroMemory(plaintext);
             }
         }
-        catch (System.Security.Cryptography.CryptographicException)
+        catch (CryptographicException)
         {
             await MarkFailedAsync(
                 rowId,
