@@ -75,8 +75,7 @@ public sealed class CodexDesktopChatRouter
                 : "没有找到可取消的投递，可能已过期或已处理。";
         }
 
-        var request = text;
-        var aliasMatch = ExplicitAliasPattern.Match(request);
+        var aliasMatch = ExplicitAliasPattern.Match(text);
         if (aliasMatch.Success)
         {
             return await AssignAliasAsync(
@@ -88,7 +87,7 @@ public sealed class CodexDesktopChatRouter
 
         // The "that chat from before" phrasing is checked before the generic patterns. Otherwise
         // ConversationalRoutePattern could capture part of it as a target name.
-        var recentTargetMatch = RecentTargetRoutePattern.Match(request);
+        var recentTargetMatch = RecentTargetRoutePattern.Match(text);
         if (recentTargetMatch.Success)
         {
             return await PrepareRecentTargetAsync(
@@ -101,13 +100,13 @@ public sealed class CodexDesktopChatRouter
         // Pattern order decides the meaning of overlapping phrasings. The colon form is the
         // loosest, so it is tried last. It is flagged so that an unmatched target falls through as
         // an ordinary message instead of an error.
-        var match = NaturalRoutePattern.Match(request);
-        if (!match.Success) match = ExplicitRoutePattern.Match(request);
-        if (!match.Success) match = ConversationalRoutePattern.Match(request);
+        var match = NaturalRoutePattern.Match(text);
+        if (!match.Success) match = ExplicitRoutePattern.Match(text);
+        if (!match.Success) match = ConversationalRoutePattern.Match(text);
         var isColonRoute = false;
         if (!match.Success)
         {
-            match = ColonRoutePattern.Match(request);
+            match = ColonRoutePattern.Match(text);
             isColonRoute = match.Success;
         }
         if (!match.Success) return null;
@@ -139,8 +138,8 @@ public sealed class CodexDesktopChatRouter
                 prompt, cancellationToken);
         }
 
-        var threads = await _desktopClient.ListThreadsAsync(callerThreadId!, cancellationToken);
-        var candidates = FindCandidates(threads, callerThreadId!, targetText);
+        var threads = await _desktopClient.ListThreadsAsync(callerThreadId, cancellationToken);
+        var candidates = FindCandidates(threads, callerThreadId, targetText);
         if (candidates.Count == 0)
         {
             // A plain "x: y" message may just be normal chat that contains a colon. Returning null
@@ -179,8 +178,8 @@ public sealed class CodexDesktopChatRouter
             return "zalvaZoLink 尚未连接 Codex 聊天，暂时不能标记聊天。";
         }
 
-        var threads = await _desktopClient.ListThreadsAsync(callerThreadId!, cancellationToken);
-        var candidates = FindCandidates(threads, callerThreadId!, targetText);
+        var threads = await _desktopClient.ListThreadsAsync(callerThreadId, cancellationToken);
+        var candidates = FindCandidates(threads, callerThreadId, targetText);
         if (candidates.Count == 0)
         {
             return $"没有找到与“{targetText}”匹配的 Codex 聊天，编号 [{shortCode}] 尚未保存。";
@@ -208,7 +207,7 @@ public sealed class CodexDesktopChatRouter
                 if (!string.Equals(previousTitle, existing.LastTitle, StringComparison.Ordinal))
                 {
                     await _desktopClient.SetTitleAsync(
-                        callerThreadId!,
+                        callerThreadId,
                         new CodexDesktopThread(existing.ThreadId, existing.HostId,
                             existing.LastTitle, null, null, null, 0L, null, null),
                         previousTitle,
@@ -221,7 +220,7 @@ public sealed class CodexDesktopChatRouter
         // stacks suffixes. Example: "build 编号：123" tagged 456 becomes "build 编号：456".
         var visibleTitle = RemoveVisibleCode(target.Title) + " 编号：" + shortCode;
         var update = await _desktopClient.SetTitleAsync(
-            callerThreadId!, target, visibleTitle, cancellationToken);
+            callerThreadId, target, visibleTitle, cancellationToken);
         // The alias is saved only after the title change succeeds, which keeps the stored
         // LastTitle in step with the title shown on the desktop.
         if (!update.Success)
@@ -404,7 +403,7 @@ public sealed class CodexDesktopChatRouter
             null,
             null);
         var result = await _desktopClient.SendMessageAsync(
-            callerThreadId!,
+            callerThreadId,
             target,
             CreateForwardedPrompt(pending.Prompt),
             cancellationToken);
