@@ -72,7 +72,6 @@ internal class Program
                 new CodexThreadAliasStore(database));
             var initialCodexBinding = await codexBindingStore.GetAsync(shutdown.Token);
             var initialCredential = await credentialStore.ReadActiveAsync(shutdown.Token);
-            var storedCredential = initialCredential.Credential;
             var proxyUrl = GatewayProxyConfiguration.ResolveIlinkProxy();
             // A proxy from the environment takes precedence over the one saved in user settings.
             var codexProxyUrl = GatewayProxyConfiguration.ResolveCodexProxy()
@@ -120,16 +119,15 @@ internal class Program
                 }
                 else
                 {
-                    var storedBinding = initialCodexBinding;
                     // A thread id from the environment overrides the one stored with the binding.
                     // Blank values fall through to the stored one.
                     var initialThreadId = Environment.GetEnvironmentVariable("WECHAT_GATEWAY_CODEX_THREAD_ID")?.Trim();
                     if (string.IsNullOrWhiteSpace(initialThreadId))
                     {
-                        initialThreadId = storedBinding?.ThreadId;
+                        initialThreadId = initialCodexBinding?.ThreadId;
                     }
 
-                    var workingDirectory = ResolveCodexWorkingDirectory(storedBinding);
+                    var workingDirectory = ResolveCodexWorkingDirectory(initialCodexBinding);
                     if (!Directory.Exists(workingDirectory))
                     {
                         codexFallbackStatus = new CodexConnectionStatus(
@@ -163,7 +161,7 @@ internal class Program
                             pushService,
                             workingDirectory,
                             ThreadClaimStore: null,
-                            ClaimInitialEntitledRegistration: storedBinding is null,
+                            ClaimInitialEntitledRegistration: initialCodexBinding is null,
                             DesktopTargetRouter: targetRouter,
                             OperationErrorReporter: (operation, exception) =>
                                 diagnosticLog.WriteError("CodexBridge", operation, exception),
@@ -199,7 +197,7 @@ internal class Program
                 ilinkClient,
                 credentialStore,
                 shutdown.Token,
-                storedCredential is not null,
+                initialCredential.Credential is not null,
                 initialCredential.IsUnreadable);
 
             // Builds the status snapshot served on both the control and tool pipes. The host state
