@@ -12,7 +12,8 @@ public sealed class GatewayRunStore
 
     public GatewayRunStore(GatewayDatabase database)
     {
-        this.database = database; }
+        this.database = database;
+    }
 
     /// <summary>
     /// Marks every still-open run as an unexpected exit, then inserts the new run, all in one

@@ -79,7 +79,7 @@ public sealed class InboundBatchStore
     {
         // The body is encrypted before insertion; the ciphertext buffer is zeroed once the command
         // has run.
-        byte[] encryptedBody = ProtectString(message.Text!);
+        byte[] encryptedBody = ProtectString(message.Text);
         try
         {
             await using SqliteCommand command = connection.CreateCommand();
@@ -126,7 +126,7 @@ public sealed class InboundBatchStore
     {
         // The raw sender id is kept encrypted so it can be recovered; lookups go by the hash.
         byte[] encryptedUserId = ProtectString(message.RawSenderId);
-        byte[] encryptedContextToken = ProtectString(message.ContextToken!);
+        byte[] encryptedContextToken = ProtectString(message.ContextToken);
         DateTimeOffset now = DateTimeOffset.UtcNow;
         try
         {
