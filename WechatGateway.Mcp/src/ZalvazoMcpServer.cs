@@ -199,14 +199,14 @@ internal static class ZalvazoMcpServer
         // says the outcome is unknown rather than that it failed.
         try
         {
-        var response = await new NamedPipeJsonClient(IpcConstants.ToolPipeName).SendAsync(
-            "zalvazo.push",
-            new ZalvazoPushRequest(textElement.GetString()!),
-            TimeSpan.FromSeconds(60));
+            var response = await new NamedPipeJsonClient(IpcConstants.ToolPipeName).SendAsync(
+                "zalvazo.push",
+                new ZalvazoPushRequest(textElement.GetString()!),
+                TimeSpan.FromSeconds(60));
 
-        return response.Success
-            ? CreateToolResult(id, "zalvaZo accepted the WeChat push.", isError: false)
-            : CreateToolResult(id, response.Error?.Message ?? "zalvaZo rejected the WeChat push.", isError: true);
+            return response.Success
+                ? CreateToolResult(id, "zalvaZo accepted the WeChat push.", isError: false)
+                : CreateToolResult(id, response.Error?.Message ?? "zalvaZo rejected the WeChat push.", isError: true);
         }
         catch (OperationCanceledException)
         {
