@@ -6,7 +6,7 @@ using WechatGateway.Ipc;
 
 namespace WechatGateway.App;
 
-/// <summary>二つの実行ファイルだけからなる運用形態で、WPF側に不足している常駐Hostを補う小さなプロセス監視器。</summary>
+/// <summary>Starts the resident Host beside the App when it does not answer, and waits for it to answer or to stop.</summary>
 internal static class GatewayHostProcessManager
 {
     /// <summary>
@@ -15,13 +15,13 @@ internal static class GatewayHostProcessManager
     /// </summary>
     private static readonly SemaphoreSlim StartLock = new(1, 1);
 
-    /// <summary>Hostが応答しない場合だけ、存在が確認できたHost実行ファイルを通常ユーザーの子プロセスとして起動する。</summary>
+    /// <summary>Only when the Host does not answer, starts the Host executable found on disk as a child process of this user.</summary>
     public static async Task<GatewayHostStartResult> EnsureRunningAsync()
     {
         await StartLock.WaitAsync();
         try
         {
-            // 既に常駐しているHostは再起動せず、同じ接続先のままWPF UIだけを再表示する。
+            // A Host that is already running is not restarted; the App keeps talking to it.
             if (await IsResponsiveAsync())
             {
                 return new GatewayHostStartResult(true, LocalizationManager.Get("Host.Running"));
@@ -43,7 +43,7 @@ internal static class GatewayHostProcessManager
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
-                // `--parent-pid`はHost単独実行でも親プロセス監視が安全に無効化できるための明示的な起動契約。
+                // `--parent-pid` ends the Host with the App; a Host started without it watches no parent.
                 startInfo.ArgumentList.Add("--parent-pid");
                 startInfo.ArgumentList.Add(Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
                 // The returned Process is released at once; readiness is judged only by the pipe
@@ -84,7 +84,7 @@ internal static class GatewayHostProcessManager
         }
     }
 
-    /// <summary>Hostを終了した後、同一Pipeへ応答が戻らないことを確認して再起動の競合を防ぐ。</summary>
+    /// <summary>After the Host is told to end, waits until its pipe stops answering, so a restart does not race it.</summary>
     public static async Task<bool> WaitUntilStoppedAsync(TimeSpan timeout)
     {
         using var timeoutSource = new CancellationTokenSource(timeout);
@@ -144,8 +144,8 @@ internal static class GatewayHostProcessManager
         // folder, then two more levels and one more to the workspace.
         var appOutputDirectory = new DirectoryInfo(AppContext.BaseDirectory);
         var configurationDirectory = appOutputDirectory.Parent;
-        var gatewayDirectory = configurationDirectory?.Parent?.Parent;
-        var workspaceDirectory = gatewayDirectory?.Parent;
+        var appProjectDirectory = configurationDirectory?.Parent?.Parent;
+        var workspaceDirectory = appProjectDirectory?.Parent;
         if (configurationDirectory is null || workspaceDirectory is null)
         {
             return null;

@@ -4,13 +4,13 @@ using System.Text.Json;
 
 namespace WechatGateway.App;
 
-/// <summary>WPF実行中に適用されている現在言語を数十の独自識別子なしで扱うための正規化と辞書差し替え窓口。</summary>
+/// <summary>Normalizes the display language code and swaps the running App's language dictionary.</summary>
 internal static class LocalizationManager
 {
     private const string ResourcePrefix = "Localization/Strings.";
     public static string CurrentLanguageCode { get; private set; } = "zh-CN";
 
-    /// <summary>起動時および言語設定保存時の唯一の表示言語正規化規則。</summary>
+    /// <summary>The one rule that normalizes the display language, at startup and when the setting is saved.</summary>
     public static string NormalizeLanguageCode(string? languageCode) => languageCode?.ToLowerInvariant() switch
     {
         "zh-tw" => "zh-TW",
@@ -18,7 +18,7 @@ internal static class LocalizationManager
         _ => "zh-CN"
     };
 
-    /// <summary>実行中のリソース辞書と既定カルチャーを差し替える。UIスレッドからのみ呼ぶ。</summary>
+    /// <summary>Replaces the running resource dictionary and the default culture. Call it from the UI thread only.</summary>
     public static void Apply(string languageCode)
     {
         // Unknown, null or empty codes normalize to zh-CN, so Apply always loads one of three
