@@ -101,18 +101,3 @@ public sealed class CodexBindingStore(GatewayDatabase database)
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
 }
-
-public sealed record CodexAdapterInboundMessage(
-    string DeliveryId,
-    string SourceMessageId,
-    string Text,
-    DateTimeOffset ReceivedAt);
-
-public sealed record CodexAdapterCompletion(
-    string DeliveryId,
-    string SourceMessageId);
-
-public sealed record CodexAdapterQueueStatus(
-    int WaitingCount,
-    int ClaimedCount,
-    int SubmittedCount);

@@ -5,6 +5,21 @@ using WechatGateway.Core;
 
 namespace WechatGateway.Storage;
 
+public sealed record CodexAdapterInboundMessage(
+    string DeliveryId,
+    string SourceMessageId,
+    string Text,
+    DateTimeOffset ReceivedAt);
+
+public sealed record CodexAdapterCompletion(
+    string DeliveryId,
+    string SourceMessageId);
+
+public sealed record CodexAdapterQueueStatus(
+    int WaitingCount,
+    int ClaimedCount,
+    int SubmittedCount);
+
 public sealed class CodexDesktopAdapterStore(
     GatewayDatabase database,
     ISecretProtector protector)

@@ -289,9 +289,3 @@ public sealed class CodexTargetRouteStore(
         return await command.ExecuteNonQueryAsync(cancellationToken);
     }
 }
-
-public sealed record CodexThreadAlias(
-    string ShortCode,
-    string ThreadId,
-    string HostId,
-    string LastTitle);

@@ -3,6 +3,12 @@ using Microsoft.Data.Sqlite;
 
 namespace WechatGateway.Storage;
 
+public sealed record CodexThreadAlias(
+    string ShortCode,
+    string ThreadId,
+    string HostId,
+    string LastTitle);
+
 /// <summary>
 /// Maps three-digit short codes to a (thread, host) pair; each code and each pair appear in at most
 /// one row after AssignAsync commits.
