@@ -8,8 +8,8 @@ using WechatGateway.Storage;
 namespace WechatGateway.Tests;
 
 /// <summary>
-/// Issue 4's jobs through the built Host with the iLink and Codex stand-ins, from a fresh data
-/// folder as a new user would start.
+/// The Codex bridge, chat routing and the desktop adapter through the built Host with the iLink and
+/// Codex stand-ins, from a fresh data folder as a new user would start.
 /// </summary>
 [Collection("Processes")]
 public sealed class HostCodexTests
