@@ -407,8 +407,8 @@ public sealed class CodexDesktopChatRouter
             target,
             CreateForwardedPrompt(pending.Prompt),
             cancellationToken);
-        // Only a successful send is marked sent. That is presumably the record that
-        // GetMostRecentSentTargetAsync later reads for the "resend to last target" command.
+        // Only a successful send is marked sent. That is the record that
+        // GetMostRecentSentTargetAsync later reads for the "that chat from before" command.
         if (result.Success)
         {
             await _store.MarkSentAsync(pending.Id, cancellationToken);

@@ -60,7 +60,7 @@ public static class WechatTextChunker
         for (var offset = length - 1; offset >= minimumUsefulLength; offset--)
         {
             var character = text[position + offset];
-            if (character is '\n' or '\r' || char.IsWhiteSpace(character))
+            if (char.IsWhiteSpace(character))
             {
                 // The break character stays at the end of the current chunk.
                 return offset + 1;
