@@ -160,12 +160,12 @@ internal class Program
                             outboundDeliveryStore,
                             pushService,
                             workingDirectory,
-                            ThreadClaimStore: null,
-                            ClaimInitialEntitledRegistration: initialCodexBinding is null,
-                            DesktopTargetRouter: targetRouter,
-                            OperationErrorReporter: (operation, exception) =>
+                            threadClaimStore: null,
+                            claimInitialEntitledRegistration: initialCodexBinding is null,
+                            desktopTargetRouter: targetRouter,
+                            operationErrorReporter: (operation, exception) =>
                                 diagnosticLog.WriteError("CodexBridge", operation, exception),
-                            StatusChanged: status => diagnosticLog.WriteConnectionState(
+                            statusChanged: status => diagnosticLog.WriteConnectionState(
                                 "CodexBridge",
                                 status.State.ToString(),
                                 status.ReasonCode,

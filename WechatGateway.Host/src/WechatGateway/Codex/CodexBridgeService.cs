@@ -34,8 +34,8 @@ public sealed class CodexBridgeService
         new(ConnectionState.Starting, null, "正在启动 Codex 桥接。", "codex_starting", DateTimeOffset.UtcNow);
 
     /// <summary>
-    /// ThreadClaimStore, when given, keeps the claimed thread instead of bindingStore;
-    /// ClaimInitialEntitledRegistration makes the first activation skip the inbox backlog.
+    /// threadClaimStore, when given, keeps the claimed thread instead of bindingStore;
+    /// claimInitialEntitledRegistration makes the first activation skip the inbox backlog.
     /// </summary>
     public CodexBridgeService(
         ICodexConnection connection,
@@ -44,22 +44,22 @@ public sealed class CodexBridgeService
         OutboundDeliveryStore outboundDeliveryStore,
         IClawBotPushService pushService,
         string workingDirectory,
-        CodexBindingStore? ThreadClaimStore = null,
-        bool ClaimInitialEntitledRegistration = false,
-        CodexDesktopChatRouter? DesktopTargetRouter = null,
-        Action<string, Exception>? OperationErrorReporter = null,
-        Action<CodexConnectionStatus>? StatusChanged = null)
+        CodexBindingStore? threadClaimStore = null,
+        bool claimInitialEntitledRegistration = false,
+        CodexDesktopChatRouter? desktopTargetRouter = null,
+        Action<string, Exception>? operationErrorReporter = null,
+        Action<CodexConnectionStatus>? statusChanged = null)
     {
         this.connection = connection;
-        this.bindingStore = ThreadClaimStore ?? bindingStore;
+        this.bindingStore = threadClaimStore ?? bindingStore;
         this.inboxRelayStore = inboxRelayStore;
         this.outboundDeliveryStore = outboundDeliveryStore;
         this.pushService = pushService;
         this.workingDirectory = workingDirectory;
-        skipBacklogOnFirstActivation = ClaimInitialEntitledRegistration;
-        router = DesktopTargetRouter;
-        reportError = OperationErrorReporter ?? ((_, _) => { });
-        statusChanged = StatusChanged;
+        skipBacklogOnFirstActivation = claimInitialEntitledRegistration;
+        router = desktopTargetRouter;
+        reportError = operationErrorReporter ?? ((_, _) => { });
+        this.statusChanged = statusChanged;
     }
 
     public CodexConnectionStatus Snapshot => snapshot;
